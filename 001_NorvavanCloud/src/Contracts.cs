@@ -5,7 +5,6 @@ public static class Contract { public const string Version = "0.1.0"; }
 /// Provider-neutral error categories that every store maps its failures onto.
 /// </summary>
 public enum CloudErrorCode { Authentication, Permission, NotFound, Conflict, Throttled, Quota, InvalidConfig, Network, Cancelled, Unsupported, ProviderError, ConfirmationRequired }
-public enum CloudItemKind { File, Folder }
 /// <summary>
 /// What an upload or copy does when the target path already exists.
 /// </summary>

@@ -20,7 +20,7 @@ public interface IArchiveStore
 	/// Returns key and size pairs with a continuation; pass it back as next to read the following
 	/// page.
 	/// </summary>
-	Task<(List<(string, long)>, string?)> List(string prefix, string? next = null, CancellationToken ct = default);
+	Task<(List<(string Key, long Size)> Keys, string? Next)> List(string prefix, string? next = null, CancellationToken ct = default);
 
 	Task Delete(string key, CancellationToken ct = default);
 }

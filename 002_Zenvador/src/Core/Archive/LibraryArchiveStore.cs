@@ -25,7 +25,7 @@ public sealed class LibraryArchiveStore : IArchiveStore
         // An existing object at the key is replaced. The hash, content type, metadata and progress
         // arguments are not passed on to the cloud store.
         var receipt = await cloud.UploadAsync(root, key, source,
-            new OperationOptions(Overwrite: OverwriteMode.Overwrite), ct);
+            new OperationOptions(Overwrite: OverwriteMode.Replace), ct);
         // An empty ETag is returned when the receipt holds no items or the first item has none.
         return receipt.Items.FirstOrDefault()?.ETag ?? "";
     }
@@ -33,7 +33,7 @@ public sealed class LibraryArchiveStore : IArchiveStore
     public async Task PutBytes(string key, byte[] body, string contentType, CancellationToken ct = default)
     {
         using var s = new MemoryStream(body, writable: false);
-        await cloud.UploadAsync(root, key, s, new OperationOptions(Overwrite: OverwriteMode.Overwrite), ct);
+        await cloud.UploadAsync(root, key, s, new OperationOptions(Overwrite: OverwriteMode.Replace), ct);
     }
 
     public async Task<S3Head?> Head(string key, CancellationToken ct = default)
@@ -57,7 +57,7 @@ public sealed class LibraryArchiveStore : IArchiveStore
         try
         {
             using var s = new MemoryStream();
-            await cloud.DownloadAsync(root, key, s, ct: ct);
+            await cloud.DownloadAsync(root, key, s, cancellationToken: ct);
             return s.ToArray();
         }
         catch (CloudException e) when (e.Code == CloudErrorCode.NotFound)
@@ -74,13 +74,13 @@ public sealed class LibraryArchiveStore : IArchiveStore
         // The `!` assumes `file` has a directory part; a bare root path would give null here.
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         await using (var s = File.Create(part))
-            await cloud.DownloadAsync(root, key, s, ct: ct);
+            await cloud.DownloadAsync(root, key, s, cancellationToken: ct);
         // The move replaces an existing file only after the whole body has arrived. If the
         // download throws, the `.part` stays behind and the target is left untouched.
         File.Move(part, file, overwrite: true);
     }
 
-    public async Task<(List<(string Key, long Bytes)> Items, string? NextToken)> List(
+    public async Task<(List<(string Key, long Size)> Keys, string? Next)> List(
         string prefix, string? next = null, CancellationToken ct = default)
     {
         // norvavan's non-recursive listing yields one level: folders and files inline. Walk the

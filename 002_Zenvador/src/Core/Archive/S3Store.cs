@@ -27,7 +27,7 @@ public static class SigV4
     static byte[] Hmac(byte[] key, string s) => HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(s));
 
     /// <summary>Percent-encode per SigV4 spec (unreserved chars kept).</summary>
-    public static string Encode(string s, bool keepSlash)
+    public static string Encode(string s, bool slashes = false)
     {
         var sb = new StringBuilder();
         foreach (var b in Encoding.UTF8.GetBytes(s))
@@ -35,8 +35,8 @@ public static class SigV4
             var c = (char)b;
             // Each UTF-8 byte is tested on its own, so a multi-byte character always becomes
             // several %XX escapes. Only ASCII letters, digits, `-_.~`, and `/` when kept, pass
-            // through. For example, "a b/é" encodes to "a%20b/%C3%A9" with keepSlash.
-            if (char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.' or '~' || keepSlash && c == '/')
+            // through. For example, "a b/é" encodes to "a%20b/%C3%A9" with slashes.
+            if (char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.' or '~' || slashes && c == '/')
                 sb.Append(c);
             else
                 sb.Append('%').Append(b.ToString("X2"));

@@ -72,7 +72,7 @@ public static class SpaceHost
             if (True(r, "close")) return SpaceMessage.Close;
 
             if (r.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String)
-                return e.GetString() == "signed_out" ? SpaceMessage.SignedOut : SpaceMessage.TimedOut;
+                return e.GetString() == "signed_out" ? SpaceMessage.SignedOut : SpaceMessage.Error;
 
             return SpaceMessage.None;
         }

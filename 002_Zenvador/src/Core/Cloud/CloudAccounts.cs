@@ -68,7 +68,7 @@ public sealed class CloudAccounts(string? file = null, ICloudSecrets? secrets = 
             var reference = Reference(LegacyId);
             _vault.Save(reference, new CloudSecret(legacy.Key.AccessKeyId, legacy.Key.SecretAccessKey));
             list.Add(new CloudAccountRecord(LegacyId, LegacyName, legacy.Provider, legacy.Key.Endpoint,
-                legacy.Key.Region, legacy.Key.Bucket, S3Addressing.VirtualHost, reference));
+                legacy.Key.Region, legacy.Key.Bucket, S3Addressing.Virtual, reference));
             // Written at once, so the next Load finds LegacyId and does not adopt again.
             SaveFile(list);
         }
@@ -116,14 +116,14 @@ public sealed class CloudAccounts(string? file = null, ICloudSecrets? secrets = 
         ct.ThrowIfCancellationRequested();
         // A missing vault entry surfaces as AuthRequired, which ErrorText shows as a key problem.
         var secret = _vault.Load(reference)
-                     ?? throw new CloudException(CloudErrorCode.AuthRequired, "Saved credentials are unavailable.");
+                     ?? throw new CloudException(CloudErrorCode.Authentication, "Saved credentials are unavailable.");
         return ValueTask.FromResult(new CloudCredential(secret.AccessKeyId, secret.SecretAccessKey,
             secret.SessionToken));
     };
 
     /// <summary>What Test asks for, before the secret is saved.</summary>
     public static S3ConnectionConfig Config(CloudAccountRecord a) => new(a.Provider, new Uri(a.Endpoint), a.Region,
-        a.CredentialReference, Addressing: a.Addressing, FixedBucket: a.Bucket);
+        a.CredentialReference, Addressing: a.Addressing, Root: a.Bucket);
 
     /// <summary>A store for a saved account, signing from the vault through one shared resolver.</summary>
     public S3CloudStore Open(CloudAccountRecord a) => new(Config(a), Resolver);
@@ -170,7 +170,7 @@ public sealed class CloudAccounts(string? file = null, ICloudSecrets? secrets = 
     public void SaveArchiveBucket(OwnBucket b)
     {
         Save(new CloudAccountRecord(LegacyId, LegacyName, b.Provider, b.Key.Endpoint, b.Key.Region,
-                b.Key.Bucket, S3Addressing.VirtualHost, Reference(LegacyId)),
+                b.Key.Bucket, S3Addressing.Virtual, Reference(LegacyId)),
             new CloudSecret(b.Key.AccessKeyId, b.Key.SecretAccessKey));
         // Called only after Save returned, so if Save throws the legacy copy still holds the key.
         _forgetLegacy(); // the legacy copy last
@@ -209,16 +209,16 @@ public sealed class CloudAccounts(string? file = null, ICloudSecrets? secrets = 
         return e is CloudException ce
             ? ce.Code switch
             {
-                CloudErrorCode.AuthRequired => "The saved key was not accepted. Check the access key id and secret.",
-                CloudErrorCode.PermissionDenied => "This key does not have permission for that.",
+                CloudErrorCode.Authentication => "The saved key was not accepted. Check the access key id and secret.",
+                CloudErrorCode.Permission => "This key does not have permission for that.",
                 CloudErrorCode.NotFound => "That item or bucket was not found.",
-                CloudErrorCode.AlreadyExists => "An item with that name already exists.",
-                CloudErrorCode.RateLimited => "The service asked Zenvador to slow down. Try again in a moment.",
-                CloudErrorCode.QuotaExceeded => "The service's limit was reached.",
-                CloudErrorCode.InvalidRequest => "The account settings are not valid. Check the endpoint and region.",
-                CloudErrorCode.NetworkUnavailable => "The service could not be reached. Check the endpoint and your connection.",
+                CloudErrorCode.Conflict => "An item with that name already exists.",
+                CloudErrorCode.Throttled => "The service asked Zenvador to slow down. Try again in a moment.",
+                CloudErrorCode.Quota => "The service's limit was reached.",
+                CloudErrorCode.InvalidConfig => "The account settings are not valid. Check the endpoint and region.",
+                CloudErrorCode.Network => "The service could not be reached. Check the endpoint and your connection.",
                 CloudErrorCode.Cancelled => "Cancelled.",
-                CloudErrorCode.UnsupportedOperation => "This service does not support that operation.",
+                CloudErrorCode.Unsupported => "This service does not support that operation.",
                 CloudErrorCode.ConfirmationRequired => "Zenvador asks before it deletes anything.",
                 _ => "The service refused the request."
             }

@@ -131,7 +131,7 @@ public sealed class CloudBrowser(ICloudStore store, string root)
         var key = Join(Path, System.IO.Path.GetFileName(file));
         await using var input = File.OpenRead(file);
         var receipt = await Store.UploadAsync(Root, key, input,
-            new OperationOptions(DurationMs: 1000, OverwriteMode: overwrite), ct);
+            new OperationOptions(Overwrite: overwrite), ct);
         // Falls back to a bare item when the store reports none, so callers always get one.
         return receipt.Items.FirstOrDefault()
                ?? new CloudItem(Root, key, System.IO.Path.GetFileName(file), CloudItemKind.File);
@@ -144,7 +144,7 @@ public sealed class CloudBrowser(ICloudStore store, string root)
     public async Task DownloadAsync(CloudItem item, string file, CancellationToken ct)
     {
         if (item.Kind == CloudItemKind.Folder)
-            throw new CloudException(CloudErrorCode.UnsupportedOperation, "Folders download one file at a time.");
+            throw new CloudException(CloudErrorCode.Unsupported, "Folders download one file at a time.");
         var part = file + ".part";
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(file))!);
         try
@@ -175,7 +175,7 @@ public sealed class CloudBrowser(ICloudStore store, string root)
         CancellationToken ct)
     {
         if (!ValidName(newName))
-            throw new CloudException(CloudErrorCode.InvalidRequest, "Not a valid name.");
+            throw new CloudException(CloudErrorCode.InvalidConfig, "Not a valid name.");
         // The new name stays in the item's own folder.
         return MoveToAsync(item, Join(Parent(item.Path), newName), overwrite, confirmed, ct);
     }
@@ -188,15 +188,15 @@ public sealed class CloudBrowser(ICloudStore store, string root)
         CancellationToken ct)
     {
         if (item.Kind == CloudItemKind.Folder)
-            throw new CloudException(CloudErrorCode.UnsupportedOperation, "Folders move one file at a time.");
+            throw new CloudException(CloudErrorCode.Unsupported, "Folders move one file at a time.");
         if (!confirmed)
             throw new CloudException(CloudErrorCode.ConfirmationRequired, "Move deletes the source.");
         // Moving onto itself would delete the source after copying, so it is refused.
         if (to == item.Path)
-            throw new CloudException(CloudErrorCode.AlreadyExists, "Same place.");
+            throw new CloudException(CloudErrorCode.Conflict, "Same place.");
         // ConfirmDelete is set only after the caller's confirmation was checked above.
         return Store.MoveAsync(Root, item.Path, to,
-            new OperationOptions(DurationMs: 1000, OverwriteMode: overwrite, ConfirmDelete: true), ct);
+            new OperationOptions(Overwrite: overwrite, Destructive: true), ct);
     }
 
     /// <summary>Onto the thing it is copied from is refused unless the replace is asked for, so nothing is copied onto its own body.</summary>
@@ -204,12 +204,12 @@ public sealed class CloudBrowser(ICloudStore store, string root)
         CancellationToken ct)
     {
         if (item.Kind == CloudItemKind.Folder)
-            throw new CloudException(CloudErrorCode.UnsupportedOperation, "Folders copy one file at a time.");
+            throw new CloudException(CloudErrorCode.Unsupported, "Folders copy one file at a time.");
         var to = Join(toFolder, item.Name);
         // Replace is allowed to reach the store, which then decides what copying onto itself does.
         if (to == item.Path && overwrite != OverwriteMode.Replace)
-            throw new CloudException(CloudErrorCode.AlreadyExists, "Same place.");
-        return Store.CopyAsync(Root, item.Path, to, new OperationOptions(DurationMs: 1000, OverwriteMode: overwrite),
+            throw new CloudException(CloudErrorCode.Conflict, "Same place.");
+        return Store.CopyAsync(Root, item.Path, to, new OperationOptions(Overwrite: overwrite),
             ct);
     }
 
@@ -227,7 +227,7 @@ public sealed class CloudBrowser(ICloudStore store, string root)
             throw new CloudException(CloudErrorCode.ConfirmationRequired,
                 "Deleting a folder needs a second confirmation.");
         var receipt = await Store.DeleteAsync(Root, item.Path,
-            new OperationOptions(DurationMs: 1000, ConfirmDelete: true, Recursive: recursive), ct);
+            new OperationOptions(Destructive: true, Recursive: recursive), ct);
         // The count is the items the store reports removed; zero is possible.
         return receipt.Items.Count;
     }

@@ -35,7 +35,7 @@ public static class CloudPresets
 
         // Added after the file's entries, so it is always last and present even with no file.
         presets.Add(new ProviderPreset(OtherId, "Other S3-compatible", "s3", "compatible_by_protocol", null, null,
-            S3Addressing.VirtualHost, "Any service that speaks the S3 protocol over https."));
+            S3Addressing.Virtual, "Any service that speaks the S3 protocol over https."));
         return presets;
     }
 
@@ -78,5 +78,5 @@ public static class CloudPresets
     /// Anything but Path, including unset values, falls back to VirtualHost.
     /// </summary>
     public static S3Addressing DefaultAddressing(ProviderPreset p) =>
-        p.Addressing == S3Addressing.Path ? S3Addressing.Path : S3Addressing.VirtualHost;
+        p.Addressing == S3Addressing.Path ? S3Addressing.Path : S3Addressing.Virtual;
 }
