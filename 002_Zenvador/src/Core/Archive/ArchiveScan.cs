@@ -121,7 +121,7 @@ public static class ArchiveScan
         {
             // A chosen folder that already sits inside an earlier one is scanned once.
             var nested = roots
-                .Where(o => o.Path != root && o.Path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                .Where(o => o.Path != root && o.Path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 .Select(o => o.Path)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Norvavan.Cloud;
 
 namespace Zenvador.Core.Archive;
@@ -23,7 +24,7 @@ public sealed class LibraryArchiveStore : IArchiveStore
     {
         await using var source = File.OpenRead(file);
         // An existing object at the key is replaced. The hash, content type, metadata and progress
-        // arguments are not passed on to the cloud store.
+        // arguments are not passed on to the cloud store; Head hashes the stored bytes instead.
         var receipt = await cloud.UploadAsync(root, key, source,
             new OperationOptions(Overwrite: OverwriteMode.Replace), ct);
         // An empty ETag is returned when the receipt holds no items or the first item has none.
@@ -42,8 +43,15 @@ public sealed class LibraryArchiveStore : IArchiveStore
         {
             var item = await cloud.StatAsync(root, key, ct);
             // A missing size becomes -1, so callers can tell an unknown size apart from an empty
-            // object.
-            return new S3Head(item.Size ?? -1, item.ETag ?? "", item.Metadata ?? new Dictionary<string, string>());
+            // object. A store that keeps no metadata gets its SHA-256 from the stored bytes, streamed.
+            if (item.Metadata is null)
+            {
+                using var sha = SHA256.Create();
+                await using (var hashing = new CryptoStream(Stream.Null, sha, CryptoStreamMode.Write))
+                    await cloud.DownloadAsync(root, key, hashing, cancellationToken: ct);
+                return new S3Head(item.Size ?? -1, item.ETag ?? "", new Dictionary<string, string> { ["sha256"] = SigV4.Hex(sha.Hash!) });
+            }
+            return new S3Head(item.Size ?? -1, item.ETag ?? "", item.Metadata);
         }
         catch (CloudException e) when (e.Code == CloudErrorCode.NotFound)
         {
