@@ -135,7 +135,7 @@ public static class CleanupScanner
                 // Shown with spaces for underscores.
                 items.Add(new(d.FullName, Path.GetFileNameWithoutExtension(d.Name).Replace('_', ' '),
                     size, CleanupKind.AndroidEmulator, why, true,
-                    Paths: File.Exists(ini) ? [ini] : null, Note: SmartChecks.EmulatorNote));
+                    Also: File.Exists(ini) ? [ini] : null, Note: SmartChecks.EmulatorNote));
             }
         }
 
@@ -160,7 +160,7 @@ public static class CleanupScanner
             // A cache is offered only from 50 MB up and once it has been quiet for DevCacheQuiet;
             // a 40 MB cache or one used yesterday stays off the list.
             if (size < 50L * 1024 * 1024 || nowUtc - lastUse < CleanupRules.DevCacheQuiet) continue;
-            items.Add(new(path, what, size, CleanupKind.MoreCache, reason, true, Note: note, Selected: false));
+            items.Add(new(path, what, size, CleanupKind.MoreCache, reason, true, Note: note, PickedByDefault: false));
         }
         return items;
     }
@@ -186,7 +186,7 @@ public static class CleanupScanner
                 // Parts under 1 MB are not worth listing, so they are left out.
                 if (size >= 1024 * 1024)
                     items.Add(new(p, what + " " + name, size, CleanupKind.AndroidSdk, AndroidSdkCheck.OlderReason(what, name, string.Join(", ", keep)),
-                        true, Note: AndroidSdkCheck.OlderNote, Selected: false));
+                        true, Note: AndroidSdkCheck.OlderNote, PickedByDefault: false));
             }
         }
 
@@ -199,7 +199,7 @@ public static class CleanupScanner
             // same bytes are never listed twice.
             if (nowUtc - sdkUse >= AndroidSdkCheck.IdleAge && sdkSize >= 1024 * 1024)
                 return [new(sdk, "Android SDK", sdkSize, CleanupKind.AndroidSdk, AndroidSdkCheck.WholeSdkReason(CleanupRules.DaysOld(sdkUse, nowUtc)), true,
-                    Note: AndroidSdkCheck.WholeSdkNote, Selected: false)];
+                    Note: AndroidSdkCheck.WholeSdkNote, PickedByDefault: false)];
         }
 
         var (inUse, avds) = AndroidSdkCheck.ImagesInUse(avdDirs);
@@ -218,7 +218,7 @@ public static class CleanupScanner
                             avds > 0
                                 ? "Android system image no emulator on this PC uses. Android Studio downloads it again when you make an emulator with it."
                                 : "Android system image. Zenvador found no emulators on this PC, so it can't tell whether one uses it: not picked for you.",
-                            true, Note: AndroidSdkCheck.ImageNote, Selected: avds > 0));
+                            true, Note: AndroidSdkCheck.ImageNote, PickedByDefault: avds > 0));
                 }
 
         Older("build-tools", "Build tools", AndroidSdkCheck.OlderBuildTools);

@@ -296,7 +296,7 @@ public static class SmartChecks
         if (usage.BuildCacheBytes >= 100 * 1024 * 1024)
         {
             items.Add(new CleanupItem("docker:build-cache", "Docker build cache", usage.BuildCacheBytes, CleanupKind.Docker,
-                "Layers Docker kept from earlier image builds. Builds older than a week are made again when needed.", true, null, Prune: ["builder", "prune", "-f", "--filter", "until=168h"],
+                "Layers Docker kept from earlier image builds. Builds older than a week are made again when needed.", true, null, Command: ["builder", "prune", "-f", "--filter", "until=168h"],
                 Note: new("Only build steps older than 7 days are removed; recent builds stay fast.",
                     "Removed by Docker itself, so Undo can't bring it back. Fine for build cache.",
                     "Remove with Docker."), true));
@@ -313,7 +313,7 @@ public static class SmartChecks
                 v.Bytes,
                 CleanupKind.Docker,
                 $"Data volume no container uses{Made(v.CreatedUtc, nowUtc)}. It may hold a database, so Zenvador never ticks it for you.",
-                true, null, Prune: ["volume", "rm", v.Name],
+                true, null, Command: ["volume", "rm", v.Name],
                 Note: new("No container, running or stopped, mounts this volume.",
                     "Does any old project still need this data? Docker volumes often hold databases, and Undo can't bring them back.",
                     "Keep it unless you are sure; dump any database you need first."), false));
@@ -330,7 +330,7 @@ public static class SmartChecks
                 i.Bytes,
                 CleanupKind.Docker,
                 $"Image no container uses{Made(i.CreatedUtc, nowUtc)}. Docker pulls it again when you run it.",
-                true, null, Prune: ["image", "rm", .. i.Tags.Length > 0 ? i.Tags : [i.Id]],
+                true, null, Command: ["image", "rm", .. i.Tags.Length > 0 ? i.Tags : [i.Id]],
                 Note: new("No container on this PC, running or stopped, uses this image.",
                     "Removed by Docker itself, so Undo can't bring it back. An image you built yourself and never pushed is gone for good.",
                     "Remove with Docker if the image lives in a registry or you can build it again."), false));
