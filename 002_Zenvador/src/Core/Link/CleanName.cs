@@ -40,25 +40,24 @@ public static class CleanName
     {
         // The callback decides; with a callback that always says taken, the loop never ends.
         if (!taken(name)) return name;
-        (string stem, string ext) = Split(name);
         for (int n = 2; ; n++)
         {
-            // The number is added before Cut, so a name at the limit loses stem bytes, not the
-            // suffix: a 200-byte stem keeps ' 2.pdf' whole.
-            string candidate = Cut($"{stem} {n}{ext}");
+            // The number goes to Cut as a tag it keeps whole, so a name at the limit loses stem
+            // bytes, not the suffix: a 200-byte name keeps ' 2.pdf' whole.
+            string candidate = Cut(name, $" {n}");
             if (!taken(candidate)) return candidate;
         }
     }
 
-    /// <summary>UTF-8 bytes, so a multi-byte name cannot go past the limit.</summary>
-    private static string Cut(string name)
+    /// <summary>UTF-8 bytes, so a multi-byte name cannot go past the limit; <paramref name="tag" /> goes whole between stem and extension.</summary>
+    private static string Cut(string name, string tag = "")
     {
-        if (Encoding.UTF8.GetByteCount(name) <= MaxBytes) return name;
         (string stem, string ext) = Split(name);
+        if (Encoding.UTF8.GetByteCount(name + tag) <= MaxBytes) return stem + tag + ext;
         // Extensions up to 99 bytes are kept whole; longer ones are dropped to leave room for the
         // stem.
         string keep = Encoding.UTF8.GetByteCount(ext) < 100 ? ext : "";   // a very long extension is dropped
-        int budget = MaxBytes - Encoding.UTF8.GetByteCount(keep);
+        int budget = MaxBytes - Encoding.UTF8.GetByteCount(keep + tag);
         var sb = new StringBuilder();
         int used = 0;
         // Works in runes so a surrogate pair or multi-byte character is never split.
@@ -68,7 +67,7 @@ public static class CleanName
             sb.Append(r.ToString()); used += r.Utf8SequenceLength;
         }
         // Trimming here can shorten the name further but never lengthens it.
-        return sb.ToString().TrimEnd('.', ' ') + keep;
+        return sb.ToString().TrimEnd('.', ' ') + tag + keep;
     }
 
     /// <summary>A leading dot is the name, not an extension: '.env' has no stem, 'report.pdf' does.</summary>

@@ -171,7 +171,7 @@ public sealed class LinkClient : IDisposable
         int triesLeft = reply.Json["tries_left"]?.GetValue<int>() ?? 0;
         if (reply.Status == 403 && triesLeft > 0)
         {
-            throw new WrongCode(triesLeft);
+            throw new WrongCode(triesLeft, DeviceInfo.Str(reply.Json, "message", "Wrong code"));
         }
 
         reply.Ok(200);
