@@ -201,8 +201,8 @@ public static class SampleData
                 Note: SmartChecks.BuildOutputNote(@"C:\Users\Maya\source\" + proj)));
         // This needs MoreCaches to hold at least one entry, or the index throws.
         var cache = SmartChecks.MoreCaches[0];
-        items.Add(new CleanupItem(Home + @"\" + cache.Dir, cache.What, 2_411_724_800L /* 2.25 GB */,
-            CleanupKind.MoreCache, cache.Reason, true, Note: cache.Note, Safe: false));
+        items.Add(new CleanupItem(Home + @"\" + cache.RelativePath, cache.Name, 2_411_724_800L /* 2.25 GB */,
+            CleanupKind.MoreCache, cache.Meaning, true, Note: cache.Note, PickedByDefault: false));
 
         // Docker: a virtual disk too big to shrink, and what is inside it.
         items.AddRange(SmartChecks.DockerItems(new(3_250_585_600L /* 3.03 GB */,
@@ -226,10 +226,10 @@ public static class SampleData
             true, Note: AndroidSdkCheck.ImageNote));
         items.Add(new CleanupItem(sdk + @"\build-tools\30.0.3", "Build tools 30.0.3", 146_800_640L,
             CleanupKind.AndroidSdk, AndroidSdkCheck.OlderReason("Build tools", "30.0.3", "36.0.0"), true,
-            Note: AndroidSdkCheck.OlderNote, Safe: false));
+            Note: AndroidSdkCheck.OlderNote, PickedByDefault: false));
         items.Add(new CleanupItem(sdk + @"\platforms\android-33", "Platform android-33", 115_343_360L,
             CleanupKind.AndroidSdk, AndroidSdkCheck.OlderReason("Platform", "android-33", "android-36"), true,
-            Note: AndroidSdkCheck.OlderNote, Safe: false));
+            Note: AndroidSdkCheck.OlderNote, PickedByDefault: false));
 
         // Virtual disks: one too big to shrink, one that can be.
         (string Id, string Path, int Gb)[] vhds =
@@ -300,9 +300,9 @@ public static class SampleData
     public static List<CloudAccountRecord> CloudAccounts() =>
     [
         new("sample-r2", "Photos on R2", "cloudflare-r2", "https://0123456789abcdef.r2.cloudflarestorage.com",
-            "auto", "maya-photos", Norvavan.Cloud.S3Addressing.Auto, "Zenvador/cloud/sample-r2"),
+            "auto", "maya-photos", Norvavan.Cloud.S3Addressing.Path, "Zenvador/cloud/sample-r2"),
         new("sample-b2", "Backups on B2", "backblaze-b2", "https://s3.us-west-004.backblazeb2.com",
-            "us-west-004", "maya-backups", Norvavan.Cloud.S3Addressing.Auto, "Zenvador/cloud/sample-b2"),
+            "us-west-004", "maya-backups", Norvavan.Cloud.S3Addressing.Virtual, "Zenvador/cloud/sample-b2"),
     ];
 
     /// <summary>A bucket with a few years of photos, the way the designs' Cloud page shows one.</summary>

@@ -96,7 +96,7 @@ public sealed partial class CleanupPage : Page, IRescan, IDrivesChanged
     {
         // The total counts only rows whose choice recycles them and that can be removed. Cloud
         // rows never count, so a cloud-only choice leaves the button off.
-        var total = AllRows.Where(r => r.Choice is CleanupChoice.MoveToBin or CleanupChoice.OverTime && r.Item.CanRemove)
+        var total = AllRows.Where(r => r.Choice == CleanupChoice.Delete && r.Item.CanRemove)
                            .Sum(r => r.Item.Bytes);
         SummaryBytes.Text = Bytes.Format(total);
         _move.Content = AllRows.Any(r => r.Choice == CleanupChoice.MoveToCloud)
@@ -178,7 +178,7 @@ public sealed partial class CleanupPage : Page, IRescan, IDrivesChanged
         // Taken here, on the UI thread; the work below runs elsewhere
         var owner = _main is null ? nint.Zero : WinRT.Interop.WindowNative.GetWindowHandle(_main);
         var toBin = picked.Except(byDocker).ToList();
-        var report = new Progress<(int Done, string Now)>(p =>
+        IProgress<(int Done, string Now)> report = new Progress<(int Done, string Now)>(p =>
             ShowStatus($"Moving {p.Done + 1} of {picked.Count} to the Recycle Bin · {p.Now}", false, busy: true));
         List<CleanupItem> removed = new(), byDockerRemoved = new();
         string? trouble = null;

@@ -90,9 +90,9 @@ public sealed partial class SearchPage : Page, IDrivesChanged
             IsPattern = PatternBox.IsChecked == true,
             IncludeHidden = HiddenBox.IsChecked == true,
             Kinds = KindBox.SelectedItem is ComboBoxItem { Tag: string k } && k.Length > 0
-                ? [Enum.Parse<FileKind>(k)] : []
+                ? new HashSet<FileKind> { Enum.Parse<FileKind>(k) } : new HashSet<FileKind>(),
+            Places = Places()
         };
-        query.Places = Places();
         var clock = Stopwatch.StartNew();
         StillLooking.Visibility = Visibility.Visible;
         try

@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Windows.Storage;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -403,6 +405,50 @@ public sealed partial class SendPage : Page
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {
         _sending?.Cancel();
+    }
+
+    /// <summary>Finds the device and what it says it is. A found device is tried at each of
+    /// its addresses, the likeliest first (Dnssd.Rank), and the last failure is thrown when none
+    /// answers; a typed address is reached as it is.</summary>
+    private static async Task<(string host, DeviceInfo info)> Reach(string host, int port,
+        NearbyPeer? peer, CancellationToken ct)
+    {
+        var addresses = new List<IPAddress>();
+        if (peer is not null)
+        {
+            if (IPAddress.TryParse(peer.Address, out var address))
+            {
+                addresses.Add(address);
+            }
+            try
+            {
+                if (peer.Host.Length > 0)
+                {
+                    addresses.AddRange(await Dns.GetHostAddressesAsync(peer.Host, ct));
+                }
+            }
+            catch (SocketException)
+            {
+                // The address the device advertised may still answer.
+            }
+        }
+        LinkException? failed = null;
+        foreach (var address in Dnssd.Rank(addresses, Dnssd.LanAddress()))
+        {
+            try
+            {
+                return (address.ToString(), await Link.Client.InfoAsync(address.ToString(), port, ct));
+            }
+            catch (LinkException ex) when (ex.Code is "network" or "timeout")
+            {
+                failed = ex;
+            }
+        }
+        if (failed is not null)
+        {
+            throw failed;
+        }
+        return (host, await Link.Client.InfoAsync(host, port, ct));
     }
 
     /// <summary>Pairs with a device that isn't paired yet: it shows a code, which is

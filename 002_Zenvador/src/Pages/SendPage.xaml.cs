@@ -1,8 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
-using Zenvador.Core.Send;
-using Zenvador.Integration;
 using Zenvador.Core.Link;
 
 namespace Zenvador.Pages;

@@ -109,7 +109,7 @@ public static class SpaceDialog
         // Once the page says it is listening it is handed the sign-in, and if a
         // picture of it was asked for, that is taken too. Done and Close end the
         // dialog; a signed-out page ends it only when no picture is being taken.
-        core.WebMessageReceived += (_, e) =>
+        core.WebMessageReceived += (sender, e) =>
         {
             TestHook.Write("space-msg.txt", e.Source + " " + e.WebMessageAsJson);
             // Messages from any other origin are ignored, so only the Space page can receive the
@@ -137,7 +137,7 @@ public static class SpaceDialog
             }
         };
 
-        core.Navigate("https://app.ixteza.space/#/app/space");
+        core.Navigate(SpaceHost.PageUrl);
 
         await dialog.ShowAsync();
         // Closing the web view frees its browser process once the dialog is gone.
