@@ -85,12 +85,13 @@ public sealed class McpServer
                 var method = request["method"]?.GetValue<string>() ?? throw new JsonException("Missing method.");
                 // A request without an id is a notification. It is still dispatched, but it gets
                 // no reply, not even on error.
+                var result = await Dispatch(method, request["params"] as JsonObject, ct);
                 if (id is not null)
                     await Reply(new JsonObject
                     {
                         ["jsonrpc"] = "2.0",
                         ["id"] = id,
-                        ["result"] = await Dispatch(method, request["params"] as JsonObject, ct)
+                        ["result"] = result
                     });
             }
             catch (Exception ex)
@@ -442,7 +443,7 @@ public sealed class McpServer
         var freed = 0L;
         foreach (var result in receipt.Results)
         {
-            if (result.Status == MoveStatus.Copied) { moved.Add(MoveRow(result.Item)); freed += result.Item.Bytes; }
+            if (result.Status == MoveFileStatus.Moved) { moved.Add(MoveRow(result.Item)); freed += result.Item.Bytes; }
             else failed.Add(MoveSkip(result.Item.Source, result.Error ?? result.Status.ToString()));
         }
         // Results follow the order of ready. Items past the last result were never attempted, and
