@@ -14,6 +14,9 @@ public static class DailyCheckRunner
 {
     public static bool OpenCleanup { get; set; }
 
+    /// <summary>Raised, on the notification's thread, each time a click sets <see cref="OpenCleanup"/>.</summary>
+    public static event Action? CleanupAsked;
+
     public static void RegisterNotifications()
     {
         try
@@ -23,6 +26,7 @@ public static class DailyCheckRunner
                 // Notification arguments read as "open=Cleanup", so any argument containing
                 // "Cleanup" asks for the cleanup view.
                 OpenCleanup = args.Argument.Contains("Cleanup", StringComparison.OrdinalIgnoreCase);
+                if (OpenCleanup) CleanupAsked?.Invoke();
             };
             Microsoft.Windows.AppNotifications.AppNotificationManager.Default.Register();
         }

@@ -206,10 +206,12 @@ public sealed partial class CloudFilesPage : Page
         if (Picked is not { } item) return;
         var name = CloudPage.Field("New name", item.Name);
         // A rename is a move in the same folder: the dialog's Rename is its confirmation.
+        var kept = false;
         if (await CloudPage.Form(XamlRoot, "Rename " + item.Name, name, "Rename",
                 () => Task.FromResult(CloudBrowser.ValidName(name.Text) ? null : "A name can't be empty or hold / or \\."))
-            && await Browse(async (b, ct) => { await b.RenameAsync(item, name.Text, OverwriteMode.Fail, true, ct); await b.RefreshAsync(ct); }))
-            Status.Text = "Renamed to " + name.Text + ".";
+            && await Browse(async (b, ct) => { kept = Kept(await b.RenameAsync(item, name.Text, OverwriteMode.Fail, true, ct)); await b.RefreshAsync(ct); }))
+            Status.Text = kept ? $"Copied as {name.Text}, but {item.Name} couldn't be deleted: it is still there."
+                : "Renamed to " + name.Text + ".";
     }
 
     void Move_Click(object sender, RoutedEventArgs e) => MoveOrCopy(move: true);
@@ -221,15 +223,20 @@ public sealed partial class CloudFilesPage : Page
         if (Picked is not { } item || _browser is null) return;
         var folder = CloudPage.Field("To folder (empty is the top)", _browser.Path);
         string? to = null;
+        var kept = false;
         if (await CloudPage.Form(XamlRoot, (move ? "Move " : "Copy ") + item.Name, folder, move ? "Move" : "Copy",
                 () => Task.FromResult((to = CloudBrowser.NormalizeFolder(folder.Text)) is null ? "Each part of the folder has to be a name." : null))
             && await Browse(async (b, ct) =>
             {
-                await (move ? b.MoveAsync(item, to!, OverwriteMode.Fail, true, ct) : b.CopyAsync(item, to!, OverwriteMode.Fail, ct));
+                kept = Kept(await (move ? b.MoveAsync(item, to!, OverwriteMode.Fail, true, ct) : b.CopyAsync(item, to!, OverwriteMode.Fail, ct)));
                 await b.RefreshAsync(ct);
             }))
-            Status.Text = (move ? "Moved to /" : "Copied to /") + to;
+            Status.Text = kept ? $"Copied to /{to}, but {item.Name} couldn't be deleted here: it is still there."
+                : (move ? "Moved to /" : "Copied to /") + to;
     }
+
+    /// <summary>A move whose source could not be deleted comes back as "copied", not as an error.</summary>
+    static bool Kept(OperationReceipt receipt) => receipt.State == "copied";
 
     async void Delete_Click(object sender, RoutedEventArgs e)
     {

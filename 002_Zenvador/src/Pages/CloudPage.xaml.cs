@@ -149,8 +149,17 @@ public sealed partial class CloudPage : Page, IRescan
             if (result == SpaceResult.SignedOut) { await SignIn(); return; }
             if (result == SpaceResult.NoWebView) _note = "Get space needs the Microsoft Edge WebView2 runtime.";
         }
+        catch (IxtezaException ex) when (ex.SignedOut) { Forget(); _note = "The archive signed this PC out: sign in again."; }
         catch (Exception ex) when (ex is IxtezaException or HttpRequestException or InvalidOperationException) { _note = ex.Message; }
         ShowStore();
+    }
+
+    /// <summary>The saved sign-in is gone, so Sign in shows again.</summary>
+    void Forget()
+    {
+        CloudSecrets.Forget();
+        _account = null;
+        _plan = _note = null;
     }
 
     async void SignOut_Click(object sender, RoutedEventArgs e)
@@ -160,10 +169,10 @@ public sealed partial class CloudPage : Page, IRescan
         {
             // Revoked first: forgetting the token here alone would leave it live.
             await new IxtezaClient(Http) { Token = account.Token }.SignOut();
-            CloudSecrets.Forget();
-            _account = null;
-            _plan = _note = null;
+            Forget();
         }
+        // The service has ended the token already: nothing is left live.
+        catch (IxtezaException ex) when (ex.SignedOut) { Forget(); }
         catch (Exception ex) when (ex is IxtezaException or HttpRequestException) { _note = "Signing out failed: " + ex.Message; }
         ShowStore();
     }

@@ -198,9 +198,9 @@ public sealed partial class ExplorePage : Page, IRescan, IDrivesChanged
 	async void Show(string folder)
 	{
 		_work?.Cancel();
-		// Cancelling the token only stops the work if it has not started yet. A List call that is
-		// already running finishes, and the check after the await decides whether its result is
-		// used.
+		// Cancelling the token only stops the work if it has not started yet, and then the listing
+		// is dropped. A List call that is already running finishes, and the check after the await
+		// decides whether its result is used.
 		var cts = _work = new System.Threading.CancellationTokenSource();
 		_folder = folder;
 		SearchBanner.Visibility = Visibility.Collapsed;
@@ -209,7 +209,9 @@ public sealed partial class ExplorePage : Page, IRescan, IDrivesChanged
 		UpButton.IsEnabled = Directory.GetParent(folder.TrimEnd('\\')) is not null || TestHook.Sample();
 		Crumbs.ItemsSource = Breadcrumbs(folder);
 		Busy.IsActive = true;
-		var found = await Task.Run(() => List(folder), cts.Token);
+		List<ExploreItem> found;
+		try { found = await Task.Run(() => List(folder), cts.Token); }
+		catch (OperationCanceledException) { return; }
 		// Each Show or Search replaces _work. A listing that finishes after a newer request is
 		// thrown away here, so it cannot overwrite the newer folder or results.
 		if (cts.IsCancellationRequested)
