@@ -136,11 +136,12 @@ public sealed class MemoryCloudStore : ICloudStore
 		// Query and names get the same normalization and invariant upper-casing, so matching
 		// ignores case and composed versus decomposed forms.
 		string normalized = query.Normalize().ToUpperInvariant();
+		string prefix = under.Length == 0 || under.EndsWith('/') ? under : under + "/";
 		var hits = new List<CloudItem>();
 		foreach (var key in Dump())
 		{
 			ct.ThrowIfCancellationRequested();
-			if (key.StartsWith(under, StringComparison.Ordinal) && Name(key).Normalize().ToUpperInvariant().Contains(normalized, StringComparison.Ordinal))
+			if (key.StartsWith(prefix, StringComparison.Ordinal) && Name(key).Normalize().ToUpperInvariant().Contains(normalized, StringComparison.Ordinal))
 			{
 				hits.Add(Item(key));
 			}
@@ -246,7 +247,11 @@ public sealed class MemoryCloudStore : ICloudStore
 
 		// The source is removed only after the copy succeeds, so a failed copy leaves it in place.
 		var copied = await CopyAsync(r, p, to, o, ct);
-		objects.Remove(p);
+		// A move onto its own key leaves the replaced object where it is.
+		if (copied.Items[0].Path != p)
+		{
+			objects.Remove(p);
+		}
 		return new OperationReceipt("move", "source_deleted", copied.Items);
 	}
 

@@ -47,7 +47,7 @@ public sealed class S3CloudStore : ICloudStore, IDisposable
     /// </summary>
     static CloudException Normalize(AmazonS3Exception e) => new(e.StatusCode switch { System.Net.HttpStatusCode.Unauthorized => CloudErrorCode.Authentication, System.Net.HttpStatusCode.Forbidden => CloudErrorCode.Permission, System.Net.HttpStatusCode.NotFound => CloudErrorCode.NotFound, System.Net.HttpStatusCode.Conflict => CloudErrorCode.Conflict, System.Net.HttpStatusCode.TooManyRequests => CloudErrorCode.Throttled, _ => e.ErrorCode switch { "NoSuchKey" or "NoSuchBucket" => CloudErrorCode.NotFound, "AccessDenied" => CloudErrorCode.Permission, "InvalidAccessKeyId" or "SignatureDoesNotMatch" => CloudErrorCode.Authentication, "SlowDown" => CloudErrorCode.Throttled, _ => CloudErrorCode.ProviderError } }, $"S3 request failed ({e.StatusCode}).", e.ErrorCode, e.RequestId, e);
 
-    public async Task<CloudCapabilities> TestConnectionAsync(CancellationToken ct = default) { await ListRootsAsync(ct); return new CloudCapabilities(caps); }
+    public async Task<CloudCapabilities> TestConnectionAsync(CancellationToken ct = default) { if (config.Root is {} r) await ListAsync(r, "", null, new OperationOptions(1), ct); else await ListRootsAsync(ct); return new CloudCapabilities(caps); }
     /// <summary>
     /// A configured root limits the store to that one bucket and skips ListBuckets.
     /// </summary>
@@ -81,8 +81,8 @@ public sealed class S3CloudStore : ICloudStore, IDisposable
         {
             ct.ThrowIfCancellationRequested();
             // No delimiter here, so every key at any depth under the prefix is scanned, page by
-            // page.
-            var r = await Safe(() => s3.ListObjectsV2Async(new Amazon.S3.Model.ListObjectsV2Request { BucketName = root, Prefix = under, ContinuationToken = token, MaxKeys = Math.Clamp(o.PageSize, 1, 1000) }, ct));
+            // page; a folder without its trailing slash gets one, as in ListAsync.
+            var r = await Safe(() => s3.ListObjectsV2Async(new Amazon.S3.Model.ListObjectsV2Request { BucketName = root, Prefix = under is { Length: > 0 } && !under.EndsWith('/') ? under + "/" : under, ContinuationToken = token, MaxKeys = Math.Clamp(o.PageSize, 1, 1000) }, ct));
             foreach (var x in r.S3Objects)
                 if (Name(x.Key).Normalize().ToUpperInvariant().Contains(q, StringComparison.Ordinal))
                 {

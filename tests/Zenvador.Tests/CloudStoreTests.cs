@@ -59,10 +59,11 @@ public abstract class CloudStoreContract((ICloudStore Store, string Root) made)
     [Fact]
     public async Task SearchMatchesNamesUnderAFolderAndStopsAtTheLimit()
     {
-        await Put("x/one.TXT", "x/two.txt", "x/three.txt", "x/read.md", "y/four.txt");
+        await Put("x/one.TXT", "x/two.txt", "x/three.txt", "x/read.md", "y/four.txt", "xy/five.txt");
         var all = await _store.SearchAsync(_root, "x/", "Txt");
         Assert.False(all.Truncated);
         Assert.Equal(["x/one.TXT", "x/three.txt", "x/two.txt"], all.Items.Select(i => i.Path));
+        Assert.Equal(all.Items.Select(i => i.Path), (await _store.SearchAsync(_root, "x", "Txt")).Items.Select(i => i.Path));
         var cut = await _store.SearchAsync(_root, "", "txt", new OperationOptions(Limit: 2));
         Assert.True(cut.Truncated);
         Assert.Equal(2, cut.Items.Count);
@@ -110,6 +111,9 @@ public abstract class CloudStoreContract((ICloudStore Store, string Root) made)
         Assert.Equal("source_deleted", (await _store.MoveAsync(_root, "a.txt", "b/a.txt", Yes)).State);
         Assert.Equal("a.txt", await Text("b/a.txt"));
         Assert.Equal(CloudErrorCode.NotFound, await Fails(() => _store.StatAsync(_root, "a.txt")));
+        try { await _store.MoveAsync(_root, "b/a.txt", "b/a.txt", Yes with { Overwrite = OverwriteMode.Replace }); }
+        catch (CloudException) { } // S3 refuses a copy onto itself
+        Assert.Equal("a.txt", await Text("b/a.txt"));
     }
 
     [Fact]
@@ -134,6 +138,14 @@ public sealed class S3CloudStoreTests(MotoServer moto) : CloudStoreContract(Open
         var bucket = moto.NewBucket();
         var config = new S3ConnectionConfig("moto", new Uri(moto.Endpoint), "us-east-1", "ref", Root: bucket, AllowInsecureHttp: true);
         return (new S3CloudStore(config, (_, _, _) => ValueTask.FromResult(new CloudCredential("key", "secret"))), bucket);
+    }
+
+    [Fact]
+    public async Task TestConnectionAsksForTheConfiguredBucket()
+    {
+        var config = new S3ConnectionConfig("moto", new Uri(moto.Endpoint), "us-east-1", "ref", Root: "no-such-bucket", AllowInsecureHttp: true);
+        var store = new S3CloudStore(config, (_, _, _) => ValueTask.FromResult(new CloudCredential("key", "secret")));
+        Assert.Equal(CloudErrorCode.NotFound, (await Assert.ThrowsAsync<CloudException>(() => store.TestConnectionAsync())).Code);
     }
 }
 
