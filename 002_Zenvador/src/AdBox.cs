@@ -142,7 +142,9 @@ public sealed class AdBox : Grid
 				&& u.Scheme == "https" ? u : null;
 			return new Ad(media, tap);
 		}
-		catch (JsonException)
+		// A root that is not an object, or a field that is not a string, throws
+		// InvalidOperationException.
+		catch (Exception e) when (e is JsonException or InvalidOperationException)
 		{
 			return null;
 		}

@@ -58,6 +58,7 @@ public sealed class ArchiveTests(MotoServer moto) : IDisposable
         Assert.Equal("hi"u8.ToArray(), await s3.GetBytes("p/b.txt"));
         var back = Path.Combine(_dir, "down", "back.jpg");
         await s3.GetFile("p/a b é.jpg", back);
+        await s3.GetFile("p/a b é.jpg", back);
         Assert.Equal(body, File.ReadAllBytes(back));
         var missing = await Assert.ThrowsAsync<S3Exception>(() => s3.GetFile("p/none", back + "2"));
         Assert.Equal((HttpStatusCode.NotFound, "download: NoSuchKey"), (missing.Status, missing.Message));
@@ -169,9 +170,15 @@ public sealed class ArchiveTests(MotoServer moto) : IDisposable
         var back = await mover.Restore(index[0]);
         Assert.Equal(Path.Combine(_dir, "Pictures", "2019", "a (from cloud).jpg"), back);
         Assert.Equal((index[0].Sha256, Old), ((await ArchiveMover.Hashes(back)).Sha256, File.GetLastWriteTimeUtc(back)));
+        var again = await mover.Restore(index[0]);
+        Assert.Equal(Path.Combine(_dir, "Pictures", "2019", "a (from cloud 2).jpg"), again);
         File.Delete(back);
+        File.Delete(again);
         await store.PutBytes(index[0].Key, [1, 2, 3], "image/jpeg");
         await Assert.ThrowsAsync<IOException>(() => mover.Restore(index[0]));
         Assert.Equal([a], Directory.GetFiles(Path.GetDirectoryName(a)!));
+        long sent = 0;
+        await store.PutFile("My-PC/a.txt", a, SigV4.Sha256Hex(File.ReadAllBytes(a)), "text/plain", new Dictionary<string, string>(), new Sync<long>(n => sent = n));
+        Assert.Equal(new FileInfo(a).Length, sent);
     }
 }

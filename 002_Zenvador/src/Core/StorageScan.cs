@@ -1,3 +1,5 @@
+using System.IO.Enumeration;
+
 namespace Zenvador.Core;
 
 /// <summary>One logical drive Windows reports, for the Drives view.</summary>
@@ -19,7 +21,7 @@ public static class StorageScan
     {
         RecurseSubdirectories = true,
         IgnoreInaccessible = true,
-        AttributesToSkip = FileAttributes.ReparsePoint,
+        AttributesToSkip = 0,
     };
 
     /// <summary>The drives Windows reports.</summary>
@@ -34,9 +36,15 @@ public static class StorageScan
         long total = 0;
         try
         {
-            // ReparsePoint is skipped so junctions and symlinks are not followed, which keeps
-            // loops and double counting out of the total.
-            foreach (var f in new DirectoryInfo(dir).EnumerateFiles("*", Deep))
+            // Folders that are reparse points are not entered, so junctions and symlinks are not
+            // followed, which keeps loops and double counting out of the total. Files that are
+            // reparse points, such as cloud files kept on this device, are counted.
+            var files = new FileSystemEnumerable<FileInfo>(dir, (ref FileSystemEntry e) => (FileInfo)e.ToFileSystemInfo(), Deep)
+            {
+                ShouldIncludePredicate = (ref FileSystemEntry e) => !e.IsDirectory,
+                ShouldRecursePredicate = (ref FileSystemEntry e) => (e.Attributes & FileAttributes.ReparsePoint) == 0,
+            };
+            foreach (var f in files)
             {
                 // Cancellation is checked per file and is not caught here, so it reaches the
                 // caller of BigFolders.

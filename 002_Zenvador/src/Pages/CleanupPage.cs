@@ -186,19 +186,23 @@ public sealed partial class CleanupPage : Page, IRescan, IDrivesChanged
         {
             // Off the UI thread: a thousand files must not freeze the window.
             // One STA thread for the whole batch, not one per file.
-            removed = await RecycleBin.OnStaThread(() => toBin.Where((i, n) =>
+            // Each row is kept as it goes, so rows done before an exception still count.
+            await RecycleBin.OnStaThread(() => toBin.Where((i, n) =>
             {
                 report.Report((n, i.Name));
                 var ok = RecycleBin.Recycle(i.Path, owner);
                 if (ok) foreach (var also in i.Also ?? []) RecycleBin.Recycle(also, owner);
+                if (ok) removed.Add(i);
                 return ok;
             }).ToList());
-            byDockerRemoved = await Task.Run(() => byDocker.Where((i, n) =>
+            await Task.Run(() => byDocker.Where((i, n) =>
             {
                 // Docker progress carries on from the bin count, so with 5 to the bin the first
                 // Docker row shows as "Moving 6 of …".
                 report.Report((toBin.Count + n, i.Name));
-                return SmartChecks.RunDocker(i.Command!);
+                var ok = SmartChecks.RunDocker(i.Command!);
+                if (ok) byDockerRemoved.Add(i);
+                return ok;
             }).ToList());
         }
         catch (Exception ex)

@@ -170,8 +170,9 @@ public sealed partial class SearchPage : Page, IDrivesChanged
 
     private void RemoveMoved()
     {
-        // ToList first, because removing from _hits while enumerating it would throw.
-        foreach (var hit in _hits.Where(h => !File.Exists(h.Path)).ToList()) _hits.Remove(hit);
+        // ToList first, because removing from _hits while enumerating it would throw. Path.Exists
+        // holds for folder hits too.
+        foreach (var hit in _hits.Where(h => !Path.Exists(h.Path)).ToList()) _hits.Remove(hit);
     }
 
     /// <summary>
@@ -206,8 +207,10 @@ public sealed partial class SearchPage : Page, IDrivesChanged
         // The drive still exists and is selected again, so the current results stand.
         if (match is not null) return;
         // The selected drive is gone: its search is stopped and its hits dropped rather than left
-        // pointing at a missing root.
+        // pointing at a missing root. The stopped run is no longer current, so it leaves the
+        // notice below alone.
         _run?.Cancel();
+        _run = null;
         _hits.Clear();
         StillLooking.Visibility = Visibility.Collapsed;
         Status.Text = "Drive removed. Where is back to your folders; plug it in again to search it.";

@@ -356,7 +356,8 @@ public sealed partial class SendPage : Page
             }), ct);
             Status.Text = sent.Count == 1 ? "Sent " + sent[0] + " to " + info.Name + "."
                 : "Sent " + sent.Count + " files to " + info.Name + ".";
-            _files.Clear();
+            // Only the files this send took go; any picked while it ran stay for the next one.
+            foreach (var f in _files.Where(f => paths.Contains(f.Path)).ToList()) _files.Remove(f);
             int i = _peers.ToList().FindIndex(r => r.Peer.Id == info.Id);
             if (i >= 0)
             {

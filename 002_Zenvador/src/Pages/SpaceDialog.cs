@@ -101,7 +101,8 @@ public static class SpaceDialog
         core.NavigationCompleted += (_, e) =>
         {
             TestHook.Write("space-nav.txt", core.Source + " " + e.IsSuccess + " " + e.WebErrorStatus);
-            if (e.IsSuccess) return;
+            // A navigation cancelled here because it opened in the browser is no failure to load.
+            if (e.IsSuccess || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             note.Text = "The page didn't load. Check your connection, or close this and use the browser instead.";
             note.Visibility = Visibility.Visible;
         };
@@ -162,8 +163,17 @@ public static class SpaceDialog
         // The folder is made first so that File.Create does not fail for a path whose folder does
         // not yet exist.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        using (var stream = File.Create(path))
-            await core.CapturePreviewAsync(CapturePreviewImageFormat.Png, stream.AsRandomAccessStream());
+        try
+        {
+            using (var stream = File.Create(path))
+                await core.CapturePreviewAsync(CapturePreviewImageFormat.Png, stream.AsRandomAccessStream());
+        }
+        // A capture that fails, or runs after the dialog closed the web view, leaves no empty
+        // picture behind, and the dialog still closes.
+        catch (Exception e) when (e is System.Runtime.InteropServices.COMException or InvalidOperationException)
+        {
+            File.Delete(path);
+        }
         dialog.Hide();
     }
 }

@@ -228,9 +228,10 @@ public sealed class ArchiveMover(IArchiveStore store, string device, Func<string
     // bytes are hashed where they land and compared with the index before the name is taken.
     public async Task<string> Restore(IndexEntry e, string? to = null, CancellationToken ct = default)
     {
-        var target = to ?? e.Path;
-        if (File.Exists(target))
-            target = Path.Combine(Path.GetDirectoryName(target)!, Path.GetFileNameWithoutExtension(target) + " (from cloud)" + Path.GetExtension(target));
+        var wanted = to ?? e.Path;
+        var target = wanted;
+        for (var n = 1; File.Exists(target); n++)
+            target = Path.Combine(Path.GetDirectoryName(wanted)!, Path.GetFileNameWithoutExtension(wanted) + (n == 1 ? " (from cloud)" : $" (from cloud {n})") + Path.GetExtension(wanted));
         // The download lands under a temporary name, so the target name only ever holds bytes
         // whose hash matched.
         var tmp = target + ".zenvador";

@@ -88,7 +88,9 @@ public sealed class IxtezaClient
 			// An empty body yields a default element (ValueKind Undefined); callers that read
 			// properties from it will throw. Clone keeps the root valid after the document goes
 			// out of scope.
-			return text.Length == 0 ? default : (JsonDocument.Parse(text)).RootElement.Clone();
+			if (text.Length == 0) return default;
+			using JsonDocument doc = JsonDocument.Parse(text);
+			return doc.RootElement.Clone();
 		}
 	}
 
@@ -99,8 +101,8 @@ public sealed class IxtezaClient
 			// A non-JSON body throws JsonException; a non-object root throws
 			// InvalidOperationException; an absent key throws KeyNotFoundException. All three mean
 			// "no detail".
-			JsonElement element = (JsonDocument.Parse(text)).RootElement;
-			element = element.GetProperty("detail");
+			using JsonDocument doc = JsonDocument.Parse(text);
+			JsonElement element = doc.RootElement.GetProperty("detail");
 			// ToString keeps a non-string detail readable, for example an array of field errors.
 			return element.ToString();
 		}
@@ -143,11 +145,13 @@ public sealed class IxtezaClient
 				}
 				// A success without a "token" property throws KeyNotFoundException rather than
 				// approving with no token.
-				JsonElement element = (JsonDocument.Parse(text)).RootElement;
-				return new LinkPoll(
-					LinkState.Approved,
-					element.GetProperty("token").GetString(),
-					element.TryGetProperty("email", out JsonElement e) ? e.GetString() : null);
+				using (JsonDocument doc = JsonDocument.Parse(text)) {
+					JsonElement element = doc.RootElement;
+					return new LinkPoll(
+						LinkState.Approved,
+						element.GetProperty("token").GetString(),
+						element.TryGetProperty("email", out JsonElement e) ? e.GetString() : null);
+				}
 		}
 	}
 

@@ -23,9 +23,9 @@ public sealed class LibraryArchiveStore : IArchiveStore
         IProgress<long>? progress = null, CancellationToken ct = default)
     {
         await using var source = File.OpenRead(file);
-        // An existing object at the key is replaced. The hash, content type, metadata and progress
-        // arguments are not passed on to the cloud store; Head hashes the stored bytes instead.
-        var receipt = await cloud.UploadAsync(root, key, source,
+        // An existing object at the key is replaced. The hash, content type and metadata are not
+        // passed on to the cloud store, whose upload takes none; Head hashes the stored bytes instead.
+        var receipt = await cloud.UploadAsync(root, key, progress is null ? source : new ProgressStream(source, progress),
             new OperationOptions(Overwrite: OverwriteMode.Replace), ct);
         // An empty ETag is returned when the receipt holds no items or the first item has none.
         return receipt.Items.FirstOrDefault()?.ETag ?? "";

@@ -288,8 +288,11 @@ public sealed class DnssdAdvert : IDisposable
         uint rc = Dnssd.DnsServiceRegister(advert._request, nint.Zero);
         if (rc != Dnssd.Pending)
         {
-            // _request is set, so Dispose takes the deregister path rather than freeing the
-            // instance directly.
+            // A request that was never accepted gets no callback, so its blocks are freed here
+            // and Dispose frees the instance directly.
+            Marshal.FreeHGlobal(advert._request);
+            Marshal.FreeHGlobal(advert._ip4);
+            advert._request = advert._ip4 = nint.Zero;
             advert.Dispose();
             throw new LinkException($"DNS-SD register failed ({rc})", "failed");
         }
@@ -379,6 +382,7 @@ public sealed class DnssdBrowser : IDisposable
     {
         if (_cancel == nint.Zero) return;
         Dnssd.DnsServiceBrowseCancel(_cancel);
+        Marshal.FreeHGlobal(_cancel);
         _cancel = nint.Zero;
     }
 
@@ -412,15 +416,19 @@ public sealed class DnssdBrowser : IDisposable
             nint cancel = Marshal.AllocHGlobal(nint.Size);
             Marshal.WriteIntPtr(cancel, nint.Zero); // see Restart: the cancel slot starts zeroed
             nint name = Marshal.StringToHGlobalUni(full);
+            // The context names this resolve, so its completion clears its own pending entry,
+            // with or without an answer.
+            GCHandle context = GCHandle.Alloc((this, full));
             Dnssd.QueryRequest request = new()
             {
                 Version = 1,
                 QueryName = name,
                 Callback = Marshal.GetFunctionPointerForDelegate(Resolved),
-                Context = GCHandle.ToIntPtr(_self),
+                Context = GCHandle.ToIntPtr(context),
             };
             // Only an accepted request is tracked; a rejected one is simply not kept.
             if (Dnssd.DnsServiceResolve(ref request, cancel) == Dnssd.Pending) _resolving[full] = cancel;
+            else context.Free();
         }
     }
 
@@ -428,10 +436,12 @@ public sealed class DnssdBrowser : IDisposable
     {
         try
         {
-            if (GCHandle.FromIntPtr(context).Target is not DnssdBrowser me) return;
+            GCHandle handle = GCHandle.FromIntPtr(context);
+            if (handle.Target is not (DnssdBrowser me, string full)) return;
+            handle.Free();
             NearbyPeer? peer = Dnssd.Read(instance);
             // A resolve completes once, so its pending entry goes.
-            if (peer != null) lock (me._lock) me._resolving.Remove($"{peer.Instance}._zenvador-link._tcp.{Dnssd.Domain}");
+            lock (me._lock) me._resolving.Remove(full);
             // Only a successful answer with a real port is reported; a failure still clears the
             // pending entry.
             if (status == 0 && peer is { Port: > 0 }) me.Found?.Invoke(peer);

@@ -340,7 +340,7 @@ public sealed class LinkServer : IDisposable
 			files.Add(new FileState(DeviceInfo.Str(o, "name"), sz, hash));
 		}
 		// Beyond the files themselves, 100 MiB must stay free on the target.
-		if (sink.FreeBytes() < files.Sum(f => f.Size) + 100 * 1024 * 1024)
+		if (sink.FreeBytes() - 100 * 1024 * 1024 < files.Sum(f => f.Size))
 			return Err(413, "too_big", "Not enough free space");
 		Offer offer = new Offer(ZenvadorLink.RandomHex(8), who, files, DateTime.UtcNow.AddSeconds(600));
 		lock (_lock) _offers[offer.Id] = offer;
@@ -379,7 +379,8 @@ public sealed class LinkServer : IDisposable
 
 	private void Cancel(Offer o)
 	{
-		lock (_lock) { o.State = "cancelled"; Monitor.PulseAll(_lock); }
+		// An offer already finished keeps its state, and its end is not reported twice.
+		lock (_lock) { if (o.State is "done" or "declined" or "cancelled") return; o.State = "cancelled"; Monitor.PulseAll(_lock); }
 		// Part files are removed for every index; files not yet started have none.
 		for (int i = 0; i < o.Files.Count; i++) File.Delete(PartPath(o, i));
 		events.OnFinished(o.Id, "cancelled");
@@ -397,7 +398,7 @@ public sealed class LinkServer : IDisposable
 		{
 			if (o.State != "accepted") return Err(409, "not_accepted", o.State);
 			long off;
-			if (f.Size == 0 && range == "bytes */0") off = 0;
+			if (f.Size == 0 && range == "bytes */0" && data.Length == 0) off = 0;
 			else
 			{
 				Match m = RangeRe.Match(range);

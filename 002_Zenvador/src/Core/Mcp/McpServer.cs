@@ -218,6 +218,8 @@ public sealed class McpServer
         var truncated = false;
         await foreach (var found in FileSearch.Search(search, ct))
         {
+            // Checked when another match comes, so a total of exactly max is not truncated.
+            if (rows.Count >= max) { truncated = true; break; }
             // A name match carries no lines, so it gives exactly one row with no line data.
             if (found.Lines.Count == 0)
             {
@@ -233,7 +235,8 @@ public sealed class McpServer
                     rows.Add(Match(found, hit, context));
                 }
             }
-            if (rows.Count >= max) { truncated = true; break; }
+            // Lines beyond the kept max were found in this file, so more matches exist.
+            if (found.Count > found.Lines.Count) { truncated = true; break; }
         }
         return new JsonObject { ["matches"] = rows, ["truncated"] = truncated };
     }
