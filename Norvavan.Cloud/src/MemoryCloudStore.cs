@@ -194,11 +194,11 @@ public sealed class MemoryCloudStore : ICloudStore
 		// is found.
 		int slash = p.LastIndexOf('/');
 		string dir = slash < 0 ? "" : p[..(slash + 1)];
-		string full = slash < 0 ? p : p[(slash + 1)..];
-		int dot = full.LastIndexOf('.');
+		string file = slash < 0 ? p : p[(slash + 1)..];
+		int dot = file.LastIndexOf('.');
 		// A leading dot, as in ".env", counts as part of the stem, giving ".env (1)".
-		string stem = dot > 0 ? full[..dot] : full;
-		string ext = dot > 0 ? full[dot..] : "";
+		string stem = dot > 0 ? file[..dot] : file;
+		string ext = dot > 0 ? file[dot..] : "";
 		for (int k = 1; ; k++)
 		{
 			string candidate = $"{dir}{stem} ({k}){ext}";
