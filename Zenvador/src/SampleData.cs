@@ -8,7 +8,7 @@ using Zenvador.Core.Cloud;
 namespace Zenvador;
 
 /// <summary>
-/// Sample rows for the skeleton: stand-ins for the real engine, which the later milestones build.
+/// Sample rows for the skeleton: stand-ins for the real engine.
 /// </summary>
 public static class SampleData
 {
@@ -232,14 +232,14 @@ public static class SampleData
             Note: AndroidSdkCheck.OlderNote, PickedByDefault: false));
 
         // Virtual disks: one too big to shrink, one that can be.
-        (string Id, string Path, int Gb)[] vhds =
+        (string Name, string Path, int Gb)[] vhds =
         [
             ("Docker Desktop data disk", @"C:\Users\Maya\AppData\Local\Docker\wsl\disk\docker_data.vhdx", 38),
             ("WSL Ubuntu disk", @"C:\Users\Maya\AppData\Local\wsl\{4c3d3607}\ext4.vhdx", 12),
         ];
         // The cast to long comes first because 38 * 1024 * MB is larger than an int can hold.
-        foreach (var (id, path, gb) in vhds)
-            items.Add(new CleanupItem(path, id, (long)gb * 1024 * MB, CleanupKind.VirtualDisk,
+        foreach (var (name, path, gb) in vhds)
+            items.Add(new CleanupItem(path, name, (long)gb * 1024 * MB, CleanupKind.VirtualDisk,
                 VirtualDiskCheck.Reason(path), false, Note: VirtualDiskCheck.Note(path)));
 
         items.Add(new CleanupItem(@"C:\Windows\SoftwareDistribution\Download", "Windows Update downloads",
@@ -281,7 +281,7 @@ public static class SampleData
         public IReadOnlyList<DriveRow> GetDrives() => Drives();
     }
 
-    // ---------------- Cloud (milestone 8) ----------------
+    // ---------------- Cloud ----------------
 
     public static Zenvador.Core.Archive.CloudAccount CloudAccount() => new(
         "tpsd_sample", "maya@example.com",
@@ -311,7 +311,7 @@ public static class SampleData
         var seed = new List<(string Key, byte[] Bytes)>();
         foreach (int year in new[] { 2019, 2020, 2021, 2022, 2023 })
             for (int n = 0; n < 6; n++)
-                Add($"Pictures/{year}/IMG_{year % 100}{n:00}.jpg", 3L * 1024 * 1024 + n * 400_000);
+                Add($"Pictures/{year}/IMG_{year % 100}{n:00}.jpg", 3L * MB + n * 400_000);
         for (int n = 0; n < 4; n++)
             Add($"Videos/Trip to Goa/VID_{100 + n}.mp4", 420L * MB + n * 15 * MB);
         Add("Documents/Passport scan.pdf", 1_830_000);
@@ -331,7 +331,7 @@ public static class SampleData
         void Add(string key, long bytes) => seed.Add((key, new byte[Math.Min(bytes, 64)]));
     }
 
-    // ---------------- Archive (milestones 9-10) ----------------
+    // ---------------- Archive ----------------
 
     /// <summary>Sample files for the design's Archive page.</summary>
     public static List<ArchiveFile> ArchiveFiles()
@@ -343,12 +343,12 @@ public static class SampleData
                 new DateTime(year, month, 12, 12, 0, 0, DateTimeKind.Utc)));
         // 2023: photos and videos.
         for (int n = 0; n < 640; n++)
-            Add("Pictures", $"Camera Roll\u00823\\IMG_{4100 + n}.jpg", 4L * MB + n * 9000, 2023, 1 + n % 12);
+            Add("Pictures", $"Camera Roll\\2023\\IMG_{4100 + n}.jpg", 4L * MB + n * 9000, 2023, 1 + n % 12);
         for (int n = 0; n < 18; n++)
             Add("Videos", $"2023\\VID_{200 + n}.mp4", 410L * MB + n * 3 * MB, 2023, 1 + n % 12);
         // 2022: photos and videos; then older downloads and desktop folders.
         for (int n = 0; n < 1210; n++)
-            Add("Pictures", $"Camera Roll\u00822\\IMG_{2100 + n}.jpg", 3L * MB + n * 7000, 2022, 1 + n % 12);
+            Add("Pictures", $"Camera Roll\\2022\\IMG_{2100 + n}.jpg", 3L * MB + n * 7000, 2022, 1 + n % 12);
         for (int n = 0; n < 31; n++)
             Add("Videos", $"2022\\VID_{100 + n}.mp4", 520L * MB, 2022, 1 + n % 12);
         for (int n = 0; n < 380; n++)
@@ -361,8 +361,8 @@ public static class SampleData
 
     /// <summary>Catalogue entries: what Search finds when things are in the cloud.</summary>
     public static List<IndexEntry> ArchiveIndex() => [.. Enumerable.Range(0, 420)
-        .Select(i => new IndexEntry($"MAYA-PC/Pictures/2019/IMG_{i}.jpg", $"{Home}\\Pictures\u00819\\IMG_{i}.jpg",
+        .Select(i => new IndexEntry($"MAYA-PC/Pictures/2019/IMG_{i}.jpg", $"{Home}\\Pictures\\2019\\IMG_{i}.jpg",
             3L * MB, "", new DateTime(2019, 1 + i % 12, 3, 0, 0, 0, DateTimeKind.Utc), DateTime.UtcNow))
         , .. Enumerable.Range(0, 150).Select(i => new IndexEntry($"MAYA-PC/Pictures/2018/IMG_{i}.jpg",
-            $"{Home}\\Pictures\u00818\\IMG_{i}.jpg", 2L * MB, "", new DateTime(2018, 1 + i % 12, 3, 0, 0, 0, DateTimeKind.Utc), DateTime.UtcNow))];
+            $"{Home}\\Pictures\\2018\\IMG_{i}.jpg", 2L * MB, "", new DateTime(2018, 1 + i % 12, 3, 0, 0, 0, DateTimeKind.Utc), DateTime.UtcNow))];
 }
