@@ -101,10 +101,10 @@ public sealed class LinkService : ILinkEvents, IDisposable
         => Ui(e => e.OnPairing(pid, sender, code));
     void ILinkEvents.OnPaired(DeviceInfo sender) => Ui(e => e.OnPaired(sender));
     void ILinkEvents.OnOffer(IncomingOffer offer) => Ui(e => e.OnOffer(offer));
-    void ILinkEvents.OnProgress(string offer, long received, long total)
-        => Ui(e => e.OnProgress(offer, received, total));
-    void ILinkEvents.OnSaved(string offer, string name) => Ui(e => e.OnSaved(offer, name));
-    void ILinkEvents.OnFinished(string offer, string state) => Ui(e => e.OnFinished(offer, state));
+    void ILinkEvents.OnProgress(string offerId, long received, long total)
+        => Ui(e => e.OnProgress(offerId, received, total));
+    void ILinkEvents.OnSaved(string offerId, string name) => Ui(e => e.OnSaved(offerId, name));
+    void ILinkEvents.OnFinished(string offerId, string state) => Ui(e => e.OnFinished(offerId, state));
 
     private void Ui(Action<ILinkEvents> call)
         => _ui.TryEnqueue(() => { if (Events is { } e) call(e); });

@@ -170,11 +170,11 @@ public sealed class LinkTests : IDisposable
             if (Answer is bool yes) Task.Run(() => Server.Answer(offer.Id, yes));
         }
 
-        public void OnProgress(string offer, long received, long total) => (Received, Total) = (received, total);
+        public void OnProgress(string offerId, long received, long total) => (Received, Total) = (received, total);
 
-        public void OnSaved(string offer, string name) => Said.Enqueue("saved " + name);
+        public void OnSaved(string offerId, string name) => Said.Enqueue("saved " + name);
 
-        public void OnFinished(string offer, string state) => Said.Enqueue("finished " + state);
+        public void OnFinished(string offerId, string state) => Said.Enqueue("finished " + state);
     }
 }
 

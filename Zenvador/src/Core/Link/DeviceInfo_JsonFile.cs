@@ -9,7 +9,7 @@ public sealed record DeviceInfo(string Id, string Name, string Os, string App, s
 {
     public JsonObject Json() => new()
     {
-        ["v"] = 1,
+        ["v"] = ZenvadorLink.V,
         ["id"] = Id,
         ["name"] = Name,
         ["os"] = Os,

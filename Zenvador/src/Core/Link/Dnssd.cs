@@ -212,14 +212,14 @@ public static class Dnssd
         List<(string, bool)> ptrs = [];
         // Offsets assume the DNS_RECORD header: pNext and pName pointers, then wType at 2*pointer
         // size.
-        int result = nint.Size * 2 + 16;            // DNS_RECORD.Data.PTR.pNameHost, past dwTtl and dwReserved
+        int nameHost = nint.Size * 2 + 16;          // DNS_RECORD.Data.PTR.pNameHost, past dwTtl and dwReserved
         int ttl = nint.Size * 2 + 8;                // dwTtl, past wType, wDataLength and the Flags dword
         // The first pointer-sized field of each record is pNext, so this walks the native linked
         // list.
         for (nint p = list; p != nint.Zero; p = Marshal.ReadIntPtr(p))
         {
             if ((ushort)Marshal.ReadInt16(p, nint.Size * 2) != TypePtr) continue;
-            string? name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, result));
+            string? name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, nameHost));
             if (name != null) ptrs.Add((name, Marshal.ReadInt32(p, ttl) == 0));
         }
         return ptrs;

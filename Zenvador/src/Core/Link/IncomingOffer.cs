@@ -39,17 +39,17 @@ public interface ILinkEvents
     }
 
     /// <summary>Bytes, across every file, as they arrive or as they are sent.</summary>
-    void OnProgress(string offer, long received, long total)
+    void OnProgress(string offerId, long received, long total)
     {
     }
 
     /// <summary>One file finished, saved as <paramref name="name" />.</summary>
-    void OnSaved(string offer, string name)
+    void OnSaved(string offerId, string name)
     {
     }
 
     /// <summary>Nothing more is coming for this offer; <paramref name="state" /> says how it ended.</summary>
-    void OnFinished(string offer, string state)
+    void OnFinished(string offerId, string state)
     {
     }
 }

@@ -409,15 +409,15 @@ public sealed class LinkClient : IDisposable
         try
         {
             // Chunks are at most 4 MiB, and never larger than the file.
-            byte[] buf = new byte[Math.Min(4194304L, f.Size)];
+            byte[] buf = new byte[Math.Min(ZenvadorLink.Chunk, f.Size)];
             while (offset < f.Size)
             {
                 ct.ThrowIfCancellationRequested();
                 // Reads until the chunk is full, so every request except the last carries a whole
                 // chunk.
                 int read = await input.ReadAtLeastAsync(
-                    buf.AsMemory(0, (int)Math.Min((long)buf.Length, f.Size - offset)),
-                    (int)Math.Min((long)buf.Length, f.Size - offset),
+                    buf.AsMemory(0, (int)Math.Min(buf.Length, f.Size - offset)),
+                    (int)Math.Min(buf.Length, f.Size - offset),
                     throwOnEndOfStream: false,
                     ct
                 );
@@ -427,7 +427,7 @@ public sealed class LinkClient : IDisposable
                 }
 
                 string range = $"bytes {offset}-{offset + read - 1}/{f.Size}";
-                Reply reply2 = await CallAsync(
+                Reply reply = await CallAsync(
                     host,
                     port,
                     HttpMethod.Put,
@@ -439,15 +439,15 @@ public sealed class LinkClient : IDisposable
                     range,
                     ct
                 );
-                JsonNode? jsonNode;
+                JsonNode? received;
                 // On 409 the receiver holds a different amount; the stream is reopened and skipped
                 // to that offset so the next chunk follows what it actually kept.
-                if (reply2.Status == 409)
+                if (reply.Status == 409)
                 {
-                    jsonNode = reply2.Json["received"];
-                    if (jsonNode != null)
+                    received = reply.Json["received"];
+                    if (received != null)
                     {
-                        offset = jsonNode.GetValue<long>();
+                        offset = received.GetValue<long>();
                         await input.DisposeAsync();
                         input = f.Open();
                         await SkipAsync(input, offset, ct);
@@ -456,18 +456,18 @@ public sealed class LinkClient : IDisposable
                 }
 
                 // 422 means the finished file failed its hash; null lets the caller retry.
-                if (reply2.Status == 422)
+                if (reply.Status == 422)
                 {
                     return null;
                 }
 
-                reply2.Ok(200);
+                reply.Ok(200);
                 // Progress follows the receiver's count rather than the bytes sent.
-                offset = reply2.Json["received"]!.GetValue<long>();
+                offset = reply.Json["received"]!.GetValue<long>();
                 progress(offset);
                 if (offset >= f.Size)
                 {
-                    return DeviceInfo.Str(reply2.Json, "saved_as", "");
+                    return DeviceInfo.Str(reply.Json, "saved_as", "");
                 }
             }
 
@@ -588,10 +588,10 @@ public sealed class LinkClient : IDisposable
                 "tls"
             );
         }
-        catch (HttpRequestException ex2)
+        catch (HttpRequestException ex)
         {
             throw new LinkException(
-                "Can't reach the other device: " + ex2.Message,
+                "Can't reach the other device: " + ex.Message,
                 "network"
             );
         }
@@ -661,7 +661,7 @@ public sealed class LinkClient : IDisposable
         while (count > 0)
         {
             int read = await input.ReadAsync(
-                buf.AsMemory(0, (int)Math.Min((long)buf.Length, count)),
+                buf.AsMemory(0, (int)Math.Min(buf.Length, count)),
                 ct
             );
             if (read <= 0)

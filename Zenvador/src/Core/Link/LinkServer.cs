@@ -27,9 +27,9 @@ public sealed class LinkServer : IDisposable
 
 	/// <summary>This device as shown to others; fp always from the certificate.</summary>
 	public DeviceInfo Me => me with { Fp = identity.Fp };
-	/// <summary>TXT for the _zofl._tcp record — v for discovery, the rest is FYI (LINK.md §8.1).</summary>
+	/// <summary>TXT for the _zenvador-link._tcp record — v for discovery, the rest is FYI (LINK.md §8.1).</summary>
 	public Dictionary<string, string> Txt() => new()
-	{ ["v"] = 1.ToString(), ["id"] = identity.Id, ["fp"] = identity.Fp, ["name"] = me.Name, ["os"] = me.Os, ["app"] = me.App };
+	{ ["v"] = ZenvadorLink.V.ToString(), ["id"] = identity.Id, ["fp"] = identity.Fp, ["name"] = me.Name, ["os"] = me.Os, ["app"] = me.App };
 
 	public int Start(int port = 0)
 	{
@@ -141,7 +141,7 @@ public sealed class LinkServer : IDisposable
 					// The limit is checked before allocating, so a huge Content-Length cannot
 					// force a large buffer. A negative length parses too and would fail at the
 					// allocation.
-					if (n > 16 * 1024 * 1024) { Write(ssl, Err(413, "too_big", "chunk over 16 MiB")); break; }
+					if (n > ZenvadorLink.MaxChunk) { Write(ssl, Err(413, "too_big", "chunk over 16 MiB")); break; }
 					byte[] body = new byte[n];
 					// The whole body must arrive before routing; a short read means the peer went
 					// away, so the connection ends quietly.
@@ -194,7 +194,7 @@ public sealed class LinkServer : IDisposable
 	{
 		byte[] body = Encoding.UTF8.GetBytes(r.Json.ToJsonString());
 		string head = $"HTTP/1.1 {r.Status} {Reason(r.Status)}\r\nContent-Type: application/json; charset=utf-8\r\n"
-			+ $"Content-Length: {body.Length}\r\nZenvador-Link: {1}\r\n\r\n";
+			+ $"Content-Length: {body.Length}\r\nZenvador-Link: {ZenvadorLink.V}\r\n\r\n";
 		out_.Write(Encoding.Latin1.GetBytes(head));
 		out_.Write(body);
 		out_.Flush();
@@ -288,10 +288,10 @@ public sealed class LinkServer : IDisposable
 			// Expired pairings are swept on each new start, keeping the table from growing without
 			// bound.
 			foreach (string k in _pairings.Where(kv => kv.Value.Until < DateTime.UtcNow).Select(kv => kv.Key).ToList()) _pairings.Remove(k);
-			_pairings[pid] = new PairingState(code, sender, DateTime.UtcNow.AddSeconds(120));
+			_pairings[pid] = new PairingState(code, sender, DateTime.UtcNow.AddSeconds(ZenvadorLink.PairSeconds));
 		}
 		events.OnPairing(pid, sender, code);
-		return new Reply(201, new JsonObject { ["pairing"] = pid, ["expires_in"] = 120 });
+		return new Reply(201, new JsonObject { ["pairing"] = pid, ["expires_in"] = ZenvadorLink.PairSeconds });
 	}
 
 	private Reply PairConfirm(string pid, string proof)
@@ -340,9 +340,9 @@ public sealed class LinkServer : IDisposable
 			files.Add(new FileState(DeviceInfo.Str(o, "name"), sz, hash));
 		}
 		// Beyond the files themselves, 100 MiB must stay free on the target.
-		if (sink.FreeBytes() - 100 * 1024 * 1024 < files.Sum(f => f.Size))
+		if (sink.FreeBytes() - ZenvadorLink.SpareBytes < files.Sum(f => f.Size))
 			return Err(413, "too_big", "Not enough free space");
-		Offer offer = new Offer(ZenvadorLink.RandomHex(8), who, files, DateTime.UtcNow.AddSeconds(600));
+		Offer offer = new Offer(ZenvadorLink.RandomHex(8), who, files, DateTime.UtcNow.AddSeconds(ZenvadorLink.OfferSeconds));
 		lock (_lock) _offers[offer.Id] = offer;
 		events.OnOffer(new IncomingOffer(offer.Id, who, files.Select(f => f.Name).ToList(), files.Select(f => f.Size).ToList()));
 		// State is read again after OnOffer, since the UI may already have answered inside that
@@ -457,7 +457,7 @@ public sealed class LinkServer : IDisposable
 	private sealed class PairingState
 	{
 		public string Code; public DeviceInfo Sender; public DateTime Until; public int Tries;
-		public PairingState(string code, DeviceInfo sender, DateTime until) { Code = code; Sender = sender; Until = until; Tries = 5; }
+		public PairingState(string code, DeviceInfo sender, DateTime until) { Code = code; Sender = sender; Until = until; Tries = ZenvadorLink.PairTries; }
 	}
 
 	private sealed class FileState { public string Name; public long Size; public string Sha256; public long Received; public string? SavedAs; public FileState(string name, long size, string sha256) { Name = name; Size = size; Sha256 = sha256; } }

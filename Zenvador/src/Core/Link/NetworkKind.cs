@@ -15,7 +15,7 @@ public static class NetworkKind
     {
         // Starts empty so a COM failure or no connection both return an empty list rather than
         // null.
-        List<Network> network = new();
+        List<Network> networks = new();
         try
         {
             // NetworkListManager is created by CLSID and called late-bound through dynamic, so a
@@ -24,13 +24,13 @@ public static class NetworkKind
             // The argument 1 asks GetNetworks for connected networks only; category 0 is read as
             // public.
             foreach (dynamic net in manager.GetNetworks(1))
-                network.Add(new Network((string)net.GetName(), (int)net.GetCategory() == 0));
+                networks.Add(new Network((string)net.GetName(), (int)net.GetCategory() == 0));
         }
         catch (Exception)
         {
         }
         // Any exception leaves whatever was added before it, so a partial list is possible.
-        return network;
+        return networks;
     }
 
     /// <summary>Names the fix and lists every network, or null when there is no network or any of them
