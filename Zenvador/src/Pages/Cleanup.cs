@@ -170,9 +170,9 @@ public sealed class CleanupGroupRow : System.ComponentModel.INotifyPropertyChang
         {
             // Only removable rows count toward the check. A group with none, or none picked, shows
             // false rather than a dash.
-            var picked = Rows.Where(r => r.Item.CanRemove).ToList();
-            if (picked.Count == 0 || picked.All(r => !r.Picked)) return false;
-            return picked.All(r => r.Picked) ? true : null;
+            var removable = Rows.Where(r => r.Item.CanRemove).ToList();
+            if (removable.Count == 0 || removable.All(r => !r.Picked)) return false;
+            return removable.All(r => r.Picked) ? true : null;
         }
     }
     /// <summary>

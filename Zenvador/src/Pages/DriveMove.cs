@@ -135,14 +135,14 @@ public static class DriveMove
 
         // Any file too large for the free space removes the move button entirely, not only that
         // file.
-        var nothingFits = problems.Any(p => p.Problem == MovePlanProblem.NotEnoughSpace);
+        var notEnoughSpace = problems.Any(p => p.Problem == MovePlanProblem.NotEnoughSpace);
         var dialog = new ContentDialog
         {
             XamlRoot = window.Content.XamlRoot,
             RequestedTheme = Theme(window),
             Title = "Move to " + title + "?",
             Content = panel,
-            PrimaryButtonText = nothingFits || ok.Count == 0 ? ""
+            PrimaryButtonText = notEnoughSpace || ok.Count == 0 ? ""
                 : problems.Count > 0 ? $"Skip {problems.Count}, move {ok.Count}" : $"Move {ok.Count}",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary,

@@ -43,14 +43,13 @@ public static class Parts
     /// </summary>
     public static Image Art(string name, double width)
     {
-        var img = new Image
+        return new Image
         {
             Source = name.EndsWith(".svg")
                 ? new SvgImageSource(new Uri($"ms-appx:///Assets/Art/{name}"))
                 : new BitmapImage(new Uri($"ms-appx:///Assets/Art/{name}")),
             Width = width, Height = width,   // square
         };
-        return img;
     }
 
     public static TextBlock Text(string text, double size = 14, bool bold = false,

@@ -25,8 +25,6 @@ namespace Zenvador.Pages;
 /// </summary>
 public sealed partial class SendPage : Page
 {
-    private const string ReceiveNoteNormal = "While this is on and Zenvador is open, other Zofles on this network can find this PC and offer files. The first time a device sends, this PC shows a 6-digit code to type there, and you accept every send. Files go to Downloads\\Zenvador.";
-
     private MainWindow? _window;
     private readonly ObservableCollection<SendFileRow> _files = new();
     private readonly ObservableCollection<PeerRow> _peers = new();
@@ -45,8 +43,8 @@ public sealed partial class SendPage : Page
         PeerList.ItemsSource = _peers;
         PairedList.ItemsSource = _paired;
 
-        ReceiveNote.Text = ReceiveNoteNormal;
-        FirewallNote.Text = "If Windows Firewall asks about Zenvador, allow it on Private networks only (your home or work Wi-Fi). Leave Public networks unticked.";
+        ReceiveNote.Text = SectionText.ReceiveNote;
+        FirewallNote.Text = SectionText.FirewallNote;
     }
 
     private async void ShowNetworkKind()
@@ -92,7 +90,7 @@ public sealed partial class SendPage : Page
         var test = TestHook.SendArgs();
         if (test is not null)
         {
-            TestSend(test.Value.Item1, test.Value.Item2);
+            TestSend(test.Value.peer, test.Value.files);
             return;
         }
         if (TestHook.Demo() == "code")
@@ -195,7 +193,7 @@ public sealed partial class SendPage : Page
     private void Add(NearbyPeer p)
     {
         // Entries with another protocol version, this PC's own id, or no id are ignored.
-        if (p.V != 1 || p.Id == Link.Me.Id || p.Id.Length == 0)
+        if (p.V != ZenvadorLink.V || p.Id == Link.Me.Id || p.Id.Length == 0)
         {
             return; // another build's traffic or our own
         }
@@ -302,7 +300,7 @@ public sealed partial class SendPage : Page
         int colon = text.LastIndexOf(':');
         // The last colon splits host from port, so "[fe80::1]:8000" gives port 8000; a colon first
         // (colon 0), a port outside 1–65535, or no port at all gives null.
-        if (colon <= 0 || !int.TryParse(text[(colon + 1)..], out int port) || port is <= 0 or > 65535)
+        if (colon <= 0 || !int.TryParse(text[(colon + 1)..], out int port) || port is <= 0 or > IPEndPoint.MaxPort)
         {
             return null;
         }
@@ -346,13 +344,13 @@ public sealed partial class SendPage : Page
             var files = await Task.Run(() => paths.Select(Outgoing.FromFile).ToList(), ct);
             var sent = await Link.Client.SendAsync(host, target.Port, peer, files, () =>
                 DispatcherQueue.TryEnqueue(() => Status.Text = "Waiting for " + info.Name + " to accept…"),
-                (sent, total) => DispatcherQueue.TryEnqueue(() =>
+                (sentBytes, total) => DispatcherQueue.TryEnqueue(() =>
             {
                 SendProgress.IsIndeterminate = false;
                 // With total 0 the bar shows full rather than dividing by zero; e.g. 5 of 20 bytes
                 // gives 25.
-                SendProgress.Value = total > 0 ? 100.0 * sent / total : 100;
-                Status.Text = "Sending to " + info.Name + ": " + Bytes.Format(sent) + " of " + Bytes.Format(total);
+                SendProgress.Value = total > 0 ? 100.0 * sentBytes / total : 100;
+                Status.Text = "Sending to " + info.Name + ": " + Bytes.Format(sentBytes) + " of " + Bytes.Format(total);
             }), ct);
             Status.Text = sent.Count == 1 ? "Sent " + sent[0] + " to " + info.Name + "."
                 : "Sent " + sent.Count + " files to " + info.Name + ".";
@@ -549,7 +547,7 @@ public sealed partial class SendPage : Page
             ReceiveNote.Text = "Can't receive right now: " + problem;
             return;
         }
-        ReceiveNote.Text = ReceiveNoteNormal;
+        ReceiveNote.Text = SectionText.ReceiveNote;
     }
 
     private void OpenReceived_Click(object sender, RoutedEventArgs e)

@@ -9,7 +9,7 @@ using CapturePreviewImageFormat = Microsoft.Web.WebView2.Core.CoreWebView2Captur
 namespace Zenvador.Pages;
 
 /// <summary>
-/// The Space page in a small window of its own. The page itself is IxteZa's;
+/// The Space page in a small window of its own. The page itself is Ixteza's;
 /// Zenvador only hands it the sign-in that made the request. Links that lead off
 /// the page open in the user's own browser.
 /// </summary>
@@ -75,7 +75,7 @@ public static class SpaceDialog
 
         var core = web.CoreWebView2;
 
-        // Space is the IxteZa web app and nothing else. Held to it: no host
+        // Space is the Ixteza web app and nothing else. Held to it: no host
         // objects, no menus, no dev tools, and links off it open outside.
         var settings = core.Settings;
         settings.AreHostObjectsAllowed = false;
