@@ -64,19 +64,19 @@ public static class DailyCheckRunner
             }
 
             var stillThere = planned.Except(removed).ToList();
-            var scans = LastScan.Read(DailyCheck.LastScanPath);
+            var previous = LastScan.Read(DailyCheck.LastScanPath);
             // Folder results from the previous scan are carried over; only the list of leftover
             // items is replaced.
-            var result = new LastScan(DateTime.UtcNow, scans?.Folders, stillThere);
+            var result = new LastScan(DateTime.UtcNow, previous?.Folders, stillThere);
             result.Write(DailyCheck.LastScanPath);
 
             // Free space is read from the drive that holds the user profile, e.g. "C:\" is trimmed
             // to "C:" to match the drive name, and it is 0 when no drive matches.
-            var home = StorageScan.Drives().Where(static x => x.Name.Equals(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))?.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)).Select(static x => x.Free).FirstOrDefault();
+            var free = StorageScan.Drives().Where(static x => x.Name.Equals(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))?.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)).Select(static x => x.Free).FirstOrDefault();
             long review = studied.Sum(static x => x.Bytes);
             long movedOff = removed.Sum(static x => x.Bytes);
-            DailyCheck.Record(new DailyCheckActivity(DateTime.UtcNow, home, review, movedOff, removed.Count));
-            ShowToast(home, settings.MinimumFreeBytes, review, movedOff);
+            DailyCheck.Record(new DailyCheckActivity(DateTime.UtcNow, free, review, movedOff, removed.Count));
+            ShowToast(free, settings.MinimumFreeBytes, review, movedOff);
             return 0;
         }
         catch

@@ -3,15 +3,13 @@ using System.Text.Json.Serialization;
 namespace Zenvador.Core;
 
 /// <summary>
-/// Shared.CheckNote — page-level comment from the pipeline's final
-/// drafting-agent output.
+/// What to weigh before removing a cleanup item, shown beside it.
 ///
-/// Why: what the reviewer noticed.
-/// Question: what we still need to reason about.
-/// Suggestion: what the AI would do next time.
+/// Why: why the item is offered.
+/// Question: what to ask yourself before removing it.
+/// Suggestion: what to do.
 ///
-/// Unknown fields from future norvavan versions are ignored by the default
-/// STJ property matching so we can evolve the schema without breaking
-/// older clients.
+/// Unknown fields are ignored by the default System.Text.Json property
+/// matching.
 /// </summary>
 public sealed record CheckNote(string Why, string Question, string Suggestion);

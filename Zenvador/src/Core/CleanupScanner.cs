@@ -159,7 +159,7 @@ public static class CleanupScanner
             var (size, lastUse) = SizeAndLastUse(new DirectoryInfo(path));
             // A cache is offered only from 50 MB up and once it has been quiet for DevCacheQuiet;
             // a 40 MB cache or one used yesterday stays off the list.
-            if (size < 50L * 1024 * 1024 || nowUtc - lastUse < CleanupRules.DevCacheQuiet) continue;
+            if (size < CleanupRules.DevCacheMinBytes || nowUtc - lastUse < CleanupRules.DevCacheQuiet) continue;
             items.Add(new(path, what, size, CleanupKind.MoreCache, reason, true, Note: note, PickedByDefault: false));
         }
         return items;
@@ -249,7 +249,7 @@ public static class CleanupScanner
             // A file that cannot be read is skipped instead of stopping the scan; a missing one
             // counts as zero and falls below the gigabyte limit.
             try { size = File.Exists(path) ? new FileInfo(path).Length : 0; } catch (IOException) { continue; } catch (UnauthorizedAccessException) { continue; }
-            if (size < 1024L * 1024 * 1024) continue;
+            if (size < VirtualDiskCheck.MinBytes) continue;
             // Never marked safe: a file on the list is no proof that it can go.
             yield return new(path, where, size, CleanupKind.VirtualDisk, VirtualDiskCheck.Reason(path), false,
                 Note: VirtualDiskCheck.Note(path));

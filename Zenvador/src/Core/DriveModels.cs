@@ -41,26 +41,26 @@ public static class UsageSlices
             .GroupBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Sum(f => f.Bytes), StringComparer.OrdinalIgnoreCase);
 
-        var claimed = drive.Used; //never count the same bytes twice
+        var unclaimed = drive.Used; //never count the same bytes twice
         var slices = new List<UsageSlice>();
         foreach (var (name, color, caches) in Kinds)
         {
             // Each kind takes at most what is still unclaimed, so earlier kinds win: with 100 GB
             // used, Documents at 70 GB and Photos at 50 GB, Photos gets 30 GB and nothing is left
             // for Windows.
-            var b = Math.Min(claimed, caches.Sum(f => byName.GetValueOrDefault(f)));
+            var b = Math.Min(unclaimed, caches.Sum(f => byName.GetValueOrDefault(f)));
             if (b <= 0)
                 continue;
             slices.Add(new UsageSlice(name, b, color));
-            claimed -= b;
+            unclaimed -= b;
         }
 
-        if (claimed <= 0)
+        if (unclaimed <= 0)
             return slices;
 
         // The remainder is Windows & apps and goes first in the list; when the kinds use up every
         // byte it is left out.
-        var windows = new UsageSlice("Windows & apps", claimed, Blue);
+        var windows = new UsageSlice("Windows & apps", unclaimed, Blue);
         var withWindows = new List<UsageSlice>(1 + slices.Count);
         withWindows.Add(windows);
         withWindows.AddRange(slices);

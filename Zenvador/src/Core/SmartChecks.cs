@@ -18,7 +18,7 @@ public static class SmartChecks
     public static readonly TimeSpan BuildOutputAge = TimeSpan.FromDays(30);
 
     /// <summary>Output folders, the files that prove their parent is a project, and what makes them again.</summary>
-    public static readonly (string Folder, string[] RequiresProvingFile, string Tool)[] BuildOutputs =
+    public static readonly (string Folder, string[] Markers, string Tool)[] BuildOutputs =
     {
         ("node_modules", ["package.json"], "npm install"),
         (".next", ["package.json"], "the next build"),
@@ -82,7 +82,7 @@ public static class SmartChecks
 
             // A project is reported whatever its depth. The depth limit only stops descent below
             // it.
-            if (BuildOutputs.Any(b => HasMarker(dir, b.RequiresProvingFile)))
+            if (BuildOutputs.Any(b => HasMarker(dir, b.Markers)))
             {
                 yield return dir;
             }
@@ -145,7 +145,7 @@ public static class SmartChecks
         "Move to Recycle Bin. Make a fresh one in Android Studio > Device Manager when you need it.");
 
     /// <summary>Machinery that quietly grows and is safe to move.</summary>
-    public static readonly (string RelativePath, bool RebuildsRightAway, string Name, string Meaning, CheckNote Note)[] MoreCaches =
+    public static readonly (string RelativePath, bool UnderProfile, string Name, string Meaning, CheckNote Note)[] MoreCaches =
     {
         (@".gradle\caches", true, "Gradle caches", "Libraries Gradle downloaded for Android and Java builds. The next build downloads what it needs again.",
             new CheckNote("Gradle keeps every version of every library a build ever used.", "Are you working offline soon? The next build needs the internet to download them again.", "Move to Recycle Bin.")),

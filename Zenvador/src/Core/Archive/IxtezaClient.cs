@@ -102,9 +102,8 @@ public sealed class IxtezaClient
 			// InvalidOperationException; an absent key throws KeyNotFoundException. All three mean
 			// "no detail".
 			using JsonDocument doc = JsonDocument.Parse(text);
-			JsonElement element = doc.RootElement.GetProperty("detail");
 			// ToString keeps a non-string detail readable, for example an array of field errors.
-			return element.ToString();
+			return doc.RootElement.GetProperty("detail").ToString();
 		}
 		catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException) {
 			return null;

@@ -124,7 +124,7 @@ public sealed class LibraryArchiveStore : IArchiveStore
     {
         try
         {
-            await cloud.DeleteAsync(root, key, new OperationOptions(1000, 1000, null, default, true, false), ct);
+            await cloud.DeleteAsync(root, key, new OperationOptions(Destructive: true), ct);
         }
         catch (CloudException e) when (e.Code == CloudErrorCode.NotFound)
         {

@@ -29,8 +29,8 @@ public sealed class CloudAccounts(string? file = null, ICloudSecrets? secrets = 
     /// Both legacy delegates use the same vault path as Archive, so adopting reads the bucket
     /// Archive wrote and forgetting removes that copy.
     /// </summary>
-    readonly Func<OwnBucket?> _loadLegacy = legacyLoad ?? (() => OwnBucket.Load("Zenvador/own-s3"));
-    readonly Action _forgetLegacy = legacyForget ?? (() => OwnBucket.Forget("Zenvador/own-s3"));
+    readonly Func<OwnBucket?> _loadLegacy = legacyLoad ?? (() => OwnBucket.Load(OwnBucket.Target));
+    readonly Action _forgetLegacy = legacyForget ?? (() => OwnBucket.Forget(OwnBucket.Target));
 
     /// <summary>The vault reference for an id, so two accounts never share one.</summary>
     public static string Reference(string id) => "Zenvador/cloud/" + id;
@@ -114,7 +114,7 @@ public sealed class CloudAccounts(string? file = null, ICloudSecrets? secrets = 
     public CredentialResolver Resolver => (reference, _, ct) =>
     {
         ct.ThrowIfCancellationRequested();
-        // A missing vault entry surfaces as AuthRequired, which ErrorText shows as a key problem.
+        // A missing vault entry surfaces as Authentication, which ErrorText shows as a key problem.
         var secret = _vault.Load(reference)
                      ?? throw new CloudException(CloudErrorCode.Authentication, "Saved credentials are unavailable.");
         return ValueTask.FromResult(new CloudCredential(secret.AccessKeyId, secret.SecretAccessKey,

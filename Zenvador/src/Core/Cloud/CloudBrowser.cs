@@ -194,7 +194,7 @@ public sealed class CloudBrowser(ICloudStore store, string root)
         // Moving onto itself would delete the source after copying, so it is refused.
         if (to == item.Path)
             throw new CloudException(CloudErrorCode.Conflict, "Same place.");
-        // ConfirmDelete is set only after the caller's confirmation was checked above.
+        // Destructive is set only after the caller's confirmation was checked above.
         return Store.MoveAsync(Root, item.Path, to,
             new OperationOptions(Overwrite: overwrite, Destructive: true), ct);
     }
@@ -214,7 +214,7 @@ public sealed class CloudBrowser(ICloudStore store, string root)
     }
 
     /// <summary>
-    /// Gated behind ConfirmDelete. A folder also needs the recursive opt in.
+    /// Gated behind Destructive. A folder also needs the recursive opt in.
     /// Returns how many objects were removed.
     /// </summary>
     public async Task<int> DeleteAsync(CloudItem item, bool confirmed, bool recursiveConfirmed, CancellationToken ct)

@@ -75,7 +75,7 @@ public static class CloudPresets
     }
 
     /// <summary>
-    /// Anything but Path, including unset values, falls back to VirtualHost.
+    /// Anything but Path, including unset values, falls back to Virtual.
     /// </summary>
     public static S3Addressing DefaultAddressing(ProviderPreset p) =>
         p.Addressing == S3Addressing.Path ? S3Addressing.Path : S3Addressing.Virtual;

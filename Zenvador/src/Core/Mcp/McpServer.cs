@@ -319,10 +319,10 @@ public sealed class McpServer
         var drives = _context.Drives();
         // Only the drive holding the profile gets the profile folder breakdown. "C:" is the
         // fallback when the profile has no root.
-        var ruleRoot = Path.GetPathRoot(_context.Profile)?.TrimEnd('\\') ?? "C:";
+        var profileRoot = Path.GetPathRoot(_context.Profile)?.TrimEnd('\\') ?? "C:";
         var slices = new List<UsageSlice>();
         foreach (var drive in drives)
-            slices.AddRange(UsageSlices.For(drive, drive.Name.TrimEnd('\\').Equals(ruleRoot, StringComparison.OrdinalIgnoreCase), scan.Folders ?? []));
+            slices.AddRange(UsageSlices.For(drive, drive.Name.TrimEnd('\\').Equals(profileRoot, StringComparison.OrdinalIgnoreCase), scan.Folders ?? []));
         return new JsonObject
         {
             ["slices"] = Array(slices.Select((x, i) => (JsonNode)new JsonObject
